@@ -1,0 +1,19 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace KopiaCentral.Contracts;
+
+[JsonSerializable(typeof(EnrollRequest))]
+[JsonSerializable(typeof(EnrollResponse))]
+[JsonSerializable(typeof(HeartbeatRequest))]
+[JsonSerializable(typeof(HeartbeatResponse))]
+[JsonSerializable(typeof(CommandResultRequest))]
+[JsonSerializable(typeof(CommandProgressRequest))]
+[JsonSerializable(typeof(CreateSourcePayload))]
+[JsonSerializable(typeof(SourceActionPayload))]
+[JsonSerializable(typeof(SetPolicyPayload))]
+[JsonSerializable(typeof(KopiaManagementConfigurePayload))]
+[JsonSerializable(typeof(FolderS3ConfigurePayload))]
+[JsonSerializable(typeof(FolderS3RunPayload))]
+[JsonSerializable(typeof(FolderS3SmbTestPayload))]
+public partial class ContractsJsonContext : JsonSerializerContext;

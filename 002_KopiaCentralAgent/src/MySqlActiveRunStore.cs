@@ -1,0 +1,77 @@
+using System.IO;
+using System.Text.Json;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace KopiaCentral.Agent;
+
+/// <summary>
+/// Persists MySQL dump progress so an interrupted run can resume from the output folder.
+/// </summary>
+public sealed class MySqlActiveRunStore
+{
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+    private readonly string _path;
+    private readonly ILogger<MySqlActiveRunStore> _logger;
+    private readonly object _gate = new();
+
+    /// <summary>
+    /// State lives under CommonApplicationData\KopiaCentral on Windows and under the content root's
+    /// state folder elsewhere. The folder is created here.
+    /// </summary>
+    public MySqlActiveRunStore(IHostEnvironment env, ILogger<MySqlActiveRunStore> logger)
+    {
+        _logger = logger;
+        var dir = OperatingSystem.IsWindows()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "KopiaCentral")
+            : Path.Combine(env.ContentRootPath, "state");
+        Directory.CreateDirectory(dir);
+        _path = Path.Combine(dir, "mysql-active.json");
+    }
+
+    public MySqlActiveRun? Load()
+    {
+        // Shares the gate with Save and Clear, so this instance never reads a file it is still
+        // writing.
+        lock (_gate)
+        {
+            return JsonStateFile.Read<MySqlActiveRun>(_path, JsonOptions, _logger);
+        }
+    }
+
+    public void Save(MySqlActiveRun run)
+    {
+        lock (_gate)
+        {
+            // Writes a temp file and then moves it over the target. An interruption leaves the
+            // previous file or a stray .tmp, never a half-written JSON at the real path.
+            var tmp = _path + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(run, JsonOptions));
+            File.Move(tmp, _path, overwrite: true);
+        }
+    }
+
+    public void Clear()
+    {
+        lock (_gate)
+        {
+            // Clearing when no run is stored does nothing.
+            if (File.Exists(_path))
+            {
+                File.Delete(_path);
+            }
+        }
+    }
+}
+
+public sealed class MySqlActiveRun
+{
+    public string Trigger { get; set; } = "manual";
+    public string Stamp { get; set; } = "";
+    public DateTimeOffset StartedUtc { get; set; }
+    public string OutputDirectory { get; set; } = "";
+    public List<string> Databases { get; set; } = new();
+    public Dictionary<string, string> CompletedZips { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public int ResumeCount { get; set; }
+    public DateTimeOffset? LastFailureUtc { get; set; }
+}
