@@ -2,23 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace KopiaCentral.Contracts;
 
-public sealed record EnrollRequest(string Token, string PcName, string Fqdn);
-public sealed record EnrollResponse(string ApiToken);
-
-/// <summary>
-/// Fields after KopiaVersion have defaults, so System.Text.Json fills them with null when a sender
-/// omits them; new fields need to go at the end with a default for older agents to keep
-/// deserializing.
-/// </summary>
-public sealed record HeartbeatRequest(
-    string PcName,
-    string Fqdn,
-    string? OsVersion,
-    string KopiaVersion,
-    HeartbeatClusterState? ClusterState = null,
-    BackupStreamRow[]? BackupStreams = null,
-    string? SourceDisk = null);
-
 public sealed record HeartbeatClusterState(
     string Mode,
     bool Online,
@@ -26,91 +9,8 @@ public sealed record HeartbeatClusterState(
     string? LastErrorCode = null,
     string? LastErrorMessage = null);
 
-/// <summary>
-/// Payload is a plain string, so a structured payload travels as JSON text nested inside this JSON
-/// and needs its own serialize and deserialize step.
-/// </summary>
-public sealed record HeartbeatResponse(Guid CommandId, string Type, string Payload);
-
-/// <summary>
-/// ClusterState defaults to null, so a result posted without it still deserializes.
-/// </summary>
-public sealed record CommandResultRequest(Guid CommandId, bool Success, string? Error, HeartbeatClusterState? ClusterState = null);
-/// <summary>
-/// Only CommandId is required; a progress report may carry just a stage, just a percentage or
-/// neither, and the type puts no range on Percent.
-/// </summary>
-public sealed record CommandProgressRequest(Guid CommandId, string? Stage, string? Detail, int? Percent);
-
-public sealed record AgentCommandDto(Guid Id, string Type, string Payload);
-
-/// <summary>
-/// Members after SecretKey are optional; an omitted DisableAppSourceScheduling reads as false.
-/// </summary>
-public sealed record CreateSourcePayload(
-    string SourcePath,
-    string BucketName,
-    string Region,
-    string Endpoint,
-    string AccessKey,
-    string SecretKey,
-    string? KopiaPassword = null,
-    string? TargetRepository = null,
-    string? KopiaSubscriptionKey = null,
-    string? FolderS3StorageSubfolder = null,
-    bool DisableAppSourceScheduling = false,
-    string? EncryptionAlgorithm = null);
-
-/// <summary>
-/// SourcePath is the only required member; everything else falls back to null when absent.
-/// </summary>
-public sealed record SourceActionPayload(
-    string SourcePath,
-    string? SourceDisk = null,
-    string? BucketName = null,
-    string? Region = null,
-    string? Endpoint = null,
-    string? AccessKey = null,
-    string? SecretKey = null,
-    /// <summary>Cloud storage provider: empty/null = AWS, "b2" = Backblaze B2.</summary>
-    string? StorageProvider = null);
-
-/// <summary>
-/// Interval and Retention are free-form strings; no format is checked here.
-/// </summary>
-public sealed record SetPolicyPayload(string SourcePath, string Interval, string Retention);
-
-/// <summary>Optional knobs for management-server install/upsert (empty = 250 GiB weekly + 90-day pack prune default).</summary>
-public sealed record KopiaManagementConfigurePayload(long? CloudCacheLimitBytes = null, string? IntervalSchedule = null, int? RetentionDays = null);
-
-/// <summary>
-/// A null list and an empty list are distinct on the wire, and a missing list deserializes as null.
-/// </summary>
-public sealed record FolderS3ConfigurePayload(
-    string? KopiaPassword = null,
-    string? StorageSubfolder = null,
-    bool DisableKopiaMaintenanceSchedule = false,
-    long? CloudCacheLimitBytes = null,
-    string? KopiaIntervalSchedule = null,
-    KopiaFolderSourceLine[]? CentralSources = null,
-    int[]? MySqlDatabaseIds = null);
-
 public sealed record KopiaFolderSourceLine(string LocalFolderPath, string ResourceName);
 
-/// <summary>
-/// The cache limit here travels under the JSON name CloudCacheLimitBytesOverride, not
-/// CloudCacheLimitBytes as in FolderS3ConfigurePayload, so a configure body read as a run payload
-/// loses its limit.
-/// </summary>
-public sealed record FolderS3RunPayload(
-    long? CloudCacheLimitBytesOverride = null,
-    string? KopiaIntervalSchedule = null,
-    KopiaFolderSourceLine[]? CentralSources = null,
-    int[]? MySqlDatabaseIds = null);
-/// <summary>
-/// UncPath may be omitted, which deserializes as null.
-/// </summary>
-public sealed record FolderS3SmbTestPayload(string? UncPath = null);
 /// <summary>
 /// IsSuccess is nullable independently of IsCompleted; nothing in this type ties the two together.
 /// </summary>
@@ -289,24 +189,6 @@ public sealed record SetBackupStatusRequest(bool IsEnabled);
 public sealed record SetActiveDirectoryConfigRequest(string? BaseDn, string? ServiceAccountUsername, string? ServiceAccountPassword, string? Domain, string? Server, string? Port = null, string? OuFilter = null, bool SkipCertValidation = false);
 
 // ── Cloud Archive ─────────────────────────────────────────────────────────────
-
-public sealed record CloudArchiveSourceRuleDto(
-    Guid Id,
-    string? DisklyticsDriveName,
-    string? DriveLetter,
-    string DriveLabel,
-    bool RunWholeDrive,
-    string? RootScanPath,
-    string? InclusionsJson,
-    string? ExclusionsJson);
-
-public sealed record CloudArchiveUploadHistoryEntryDto(
-    Guid Id,
-    string DriveLabel,
-    string SourcePath,
-    DateTimeOffset UploadedAtUtc,
-    string? FileCountSnapshot,
-    string BucketName);
 
 /// <summary>
 /// Same fields as CloudArchiveSourceRuleDto without Id, which the request does not carry.

@@ -448,17 +448,6 @@ public sealed class HeartbeatRequest
     public List<string> SupportedCommands { get; set; } = new();
 }
 
-public sealed class KopiaRepositoryStatusDto
-{
-    public bool PasswordConfigured { get; set; }
-    public bool? PasswordValid { get; set; }
-    public string? ConfigFile { get; set; }
-    public string? KopiaConfigFile { get; set; }
-    public string? KopiaHostname { get; set; }
-    public string? KopiaUsername { get; set; }
-    public bool? KopiaUiRunning { get; set; }
-}
-
 public sealed class StorageUsageDto
 {
     public long TotalBytes { get; set; }

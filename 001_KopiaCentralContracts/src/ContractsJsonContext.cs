@@ -1,7 +1,12 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace KopiaCentral.Contracts;
 
+// === JSON source-generation context ===
+// Registering the contract types here gives the System.Text.Json source generator
+// the metadata it needs to emit reflection-free serialization code paths.
+[JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
 [JsonSerializable(typeof(EnrollRequest))]
 [JsonSerializable(typeof(EnrollResponse))]
 [JsonSerializable(typeof(HeartbeatRequest))]
@@ -15,4 +20,8 @@ namespace KopiaCentral.Contracts;
 [JsonSerializable(typeof(FolderS3ConfigurePayload))]
 [JsonSerializable(typeof(FolderS3RunPayload))]
 [JsonSerializable(typeof(FolderS3SmbTestPayload))]
-public partial class ContractsJsonContext : JsonSerializerContext;
+[JsonSerializable(typeof(DailyBackupStatusDto))]
+[JsonSerializable(typeof(DiskImageFileDto))]
+public partial class ContractsJsonContext : JsonSerializerContext
+{
+}

@@ -9,6 +9,8 @@ public enum DayBackupOutcome
     None = 0,
     Success = 1,
     InProgress = 2,
+    /// <summary>Same value as InProgress, under the name BackupHistoryBuilder uses.</summary>
+    Running = InProgress,
     Warning = 3,
     Failed = 4,
 }
