@@ -565,7 +565,7 @@ public sealed class AgentWorker : BackgroundService
                     path,
                     source.Source?.UserName,
                     source.Source?.Host,
-                    pullFileErrors: true,
+                    all: true,
                     ct);
             }
             catch (Exception ex)

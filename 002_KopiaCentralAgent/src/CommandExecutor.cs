@@ -55,7 +55,7 @@ public sealed class CommandExecutor
                         if (existing.Any(s => KopiaSnapshotHelpers.SamePath(s.Source?.Path, sourcePath)))
                             return (true, $"La cartella «{sourcePath}» è già nell'elenco: policy invariata.");
 
-                        await kopia.CreateSourceAsync(sourcePath, start: false, ct);
+                        await kopia.CreateSourceAsync(sourcePath, createSnapshot: false, ct);
                         await ApplyDailyScheduleAsync(sourcePath, userName: null, host: null, ct);
                         return (true, $"Source created: {sourcePath} · pianificazione giornaliera");
                     }

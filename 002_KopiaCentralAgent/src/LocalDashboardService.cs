@@ -469,7 +469,7 @@ public sealed class LocalDashboardService
                     path,
                     src.Source?.UserName,
                     src.Source?.Host,
-                    includeIncomplete: true,
+                    all: true,
                     ct);
             }
             catch
