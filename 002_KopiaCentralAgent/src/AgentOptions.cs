@@ -14,5 +14,8 @@ public sealed class AgentOptions
     public Guid? AgentId { get; set; }
     public string? ApiKey { get; set; }
     public int HeartbeatSeconds { get; set; } = 30;
+
+    /// <summary>False leaves only the command poll running.</summary>
+    public bool EnableHeartbeat { get; set; } = true;
     public string StateFile { get; set; } = "";
 }

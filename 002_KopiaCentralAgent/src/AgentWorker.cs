@@ -99,7 +99,7 @@ public sealed class AgentWorker : BackgroundService
         {
             _logger.LogInformation("Registrazione iniziale all'Hub Kopia Central...");
             state = await _enrollment.EnrollAsync(stoppingToken);
-            _logger.LogInformation("Agent registrato: {Name} ({Id})", state.AgentName, state.AgentId);
+            _logger.LogInformation("Agent registrato: {Name} ({Id})", state.DisplayName, state.AgentId);
         }
 
         // The period is never below 5 seconds. The timer is null when heartbeat is disabled, and

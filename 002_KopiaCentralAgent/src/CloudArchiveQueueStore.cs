@@ -57,7 +57,7 @@ public sealed class CloudArchiveQueueStore
     /// When the reader returns null, an empty queue is used.
     /// </summary>
     private CloudArchiveQueueState LoadUnlocked()
-        => JsonStateFile.Read(_path, JsonOptions, _logger) ?? new CloudArchiveQueueState();
+        => JsonStateFile.Read<CloudArchiveQueueState>(_path, JsonOptions, _logger) ?? new CloudArchiveQueueState();
 }
 
 /// <summary>
@@ -71,6 +71,8 @@ public sealed class CloudArchiveQueueState
     /// <summary>
     /// Eventi "dopo snapshot": chiave → ultima richiesta.
     /// </summary>
+    // Filled into the instance above, so the comparer survives a reload.
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, DateTimeOffset> AfterSnapshot { get; set; }
         = new(StringComparer.OrdinalIgnoreCase);
 

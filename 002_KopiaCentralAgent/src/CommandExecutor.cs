@@ -274,14 +274,14 @@ public sealed class CommandExecutor
                         var payload = Deserialize<CloudArchiveConfigurePayload>(command.Payload);
                         var opts = cloudArchive.Configure(payload);
                         var secretNote = string.IsNullOrWhiteSpace(payload.S3?.SecretAccessKey) ? "secret invariata" : "secret aggiornata";
-                        var test = await cloudArchive.TestConnectionAsync(ct, persistUploadFlag: true);
+                        var test = await cloudArchive.TestConnectionAsync(ct, uploadProbe: true);
                         return (true, $"Archivio cloud: Enabled={opts.Enabled}, Bucket={opts.S3.Bucket}, MySQL={opts.MySqlEnabled}, " +
                                       $"Disk={opts.DiskImageEnabled}, Sources={opts.SourcesDefaultEnabled} ({secretNote}). {test.Item2}");
                     }
 
                 case "cloud-archive-test-connection":
                     {
-                        var (ok, detail) = await cloudArchive.TestConnectionAsync(ct, persistUploadFlag: true);
+                        var (ok, detail) = await cloudArchive.TestConnectionAsync(ct, uploadProbe: true);
                         return (ok, detail);
                     }
 

@@ -139,7 +139,7 @@ public sealed class FolderS3UploadService
             uncFolder,
             new DiskImageSmbCredential(userName.Trim(), password),
             PanelLabel,
-            keepConnectionOpen: true);
+            forceCredentials: true);
         if (!Directory.Exists(uncFolder))
         {
             throw new InvalidOperationException("Cartella NAS non trovata o non accessibile: " + uncFolder);
@@ -281,7 +281,7 @@ public sealed class FolderS3UploadService
                         folder,
                         smb,
                         PanelLabel,
-                        keepConnectionOpen: smb != null);
+                        forceCredentials: smb != null);
                     if (!Directory.Exists(folder))
                     {
                         throw new InvalidOperationException("Cartella non trovata: " + folder);

@@ -71,6 +71,8 @@ public sealed class MySqlActiveRun
     public DateTimeOffset StartedUtc { get; set; }
     public string OutputDirectory { get; set; } = "";
     public List<string> Databases { get; set; } = new();
+    // Filled into the instance above, so the comparer survives a reload.
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> CompletedZips { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public int ResumeCount { get; set; }
     public DateTimeOffset? LastFailureUtc { get; set; }

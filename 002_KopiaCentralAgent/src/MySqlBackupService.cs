@@ -200,7 +200,7 @@ public sealed class MySqlBackupService
     public MySqlBackupOptions Configure(MySqlConfigurePayload payload)
     {
         // A blank password leaves the stored one unchanged.
-        var saved = _configStore.Save(payload, setPassword: !string.IsNullOrWhiteSpace(payload.Password));
+        var saved = _configStore.Save(payload, updatePassword: !string.IsNullOrWhiteSpace(payload.Password));
         _logger.LogInformation(
             "Config MySQL aggiornata da Hub: Enabled={Enabled} Host={Host}:{Port} User={User} Schedule={Schedule} Out={Out}",
             saved.Enabled, saved.Host, saved.Port, saved.User, saved.ScheduleTime ?? "(manuale)", saved.OutputDirectoryOverride ?? saved.RelativeSubfolder);

@@ -125,7 +125,7 @@ using (var scope = app.Services.CreateScope())
     var kopiaClient = provider.GetRequiredService<KopiaApiClient>();
     kopiaClient.ApplyRuntimeSettings();
     var uiConfig = provider.GetRequiredService<KopiaUiFixedPortConfigurator>();
-    uiConfig.ApplyIfNeeded(updateKopiaConfig: true);
+    uiConfig.ApplyIfNeeded(force: true);
 }
 
 if (localDashboard.Enabled)
