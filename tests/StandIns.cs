@@ -11,6 +11,18 @@ internal static class StandIns
 
     public static string KopiaExecutable => Path.Combine(RepoRoot, "stubs", "kopia", "bin", "Debug", "net10.0", "kopia");
 
+    public static string HubExecutable => Path.Combine(RepoRoot, "stubs", "hub", "bin", "Debug", "net10.0", "hub");
+
+    public static Process StartHub(int port, string enrollmentToken = "tok-1", string? updatesFolder = null)
+    {
+        var psi = new ProcessStartInfo(HubExecutable) { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var a in new[] { "--urls", $"http://127.0.0.1:{port}", "--EnrollmentToken", enrollmentToken, "--UpdatesFolder", updatesFolder ?? NewTempDir() })
+            psi.ArgumentList.Add(a);
+        var process = Process.Start(psi)!;
+        WaitForPort(port);
+        return process;
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

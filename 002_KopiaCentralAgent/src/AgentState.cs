@@ -46,6 +46,19 @@ public sealed class AgentStateStore
         return JsonSerializer.Deserialize<AgentPersistedState>(json, JsonOptions);
     }
 
+    /// <summary>The hub URL saved as an override, or null when none is saved or the file is unreadable.</summary>
+    public string? GetSavedHubUrl()
+    {
+        try
+        {
+            return Load()?.HubUrlOverride;
+        }
+        catch (Exception ex) when (ex is IOException or JsonException)
+        {
+            return null;
+        }
+    }
+
     public void Save(AgentPersistedState state)
     {
         // The whole file is overwritten on every save.

@@ -125,8 +125,8 @@ public sealed class AgentWorker : BackgroundService
                 // credentials. If nothing is stored, the previous in-memory state is kept.
                 state = _stateStore.Load() ?? state;
                 var settings = await _hub.PullAgentSettingsAsync(state.AgentId, state.ApiKey, stoppingToken);
-                kopiaManagementEnabled = settings.KopiaManagementEnabled;
                 state = _enrollment.ApplySettings(state, settings);
+                kopiaManagementEnabled = settings.KopiaManagementEnabled;
                 // Migration runs only when the pulled URL actually changes the hub and a non-blank
                 // token comes with it. The continue skips the timer wait, so the next pass
                 // immediately pulls settings from the new hub.

@@ -66,8 +66,20 @@ public sealed class ConnectionStatusService
         Update(_hub, "connected", endpoint, "Information", message ?? "Connessione Hub OK", detail, ref _lastHubPeriodicLog);
     }
 
-    public void RecordHubFailure(string endpoint, string error, string? detail = null) =>
-        Update(_hub, "error", endpoint, "Error", error, detail, ref _lastHubPeriodicLog, forceLog: true);
+    /// <summary>Heartbeat success, with the hub URL saved in the agent state as detail.</summary>
+    public void RecordHubSuccess(string endpoint, string? savedHubUrl) =>
+        Update(_hub, "connected", endpoint, "Information", "Connessione Hub OK", HubDetail(0, savedHubUrl), ref _lastHubPeriodicLog);
+
+    public void RecordHubFailure(string endpoint, string error, int statusCode = 0, string? savedHubUrl = null) =>
+        Update(_hub, "error", endpoint, "Error", error, HubDetail(statusCode, savedHubUrl), ref _lastHubPeriodicLog, forceLog: true);
+
+    private static string? HubDetail(int statusCode, string? savedHubUrl)
+    {
+        var parts = new List<string>();
+        if (statusCode > 0) parts.Add("HTTP " + statusCode);
+        if (!string.IsNullOrWhiteSpace(savedHubUrl)) parts.Add("URL salvato: " + savedHubUrl);
+        return parts.Count == 0 ? null : string.Join(" · ", parts);
+    }
 
     public void RecordHubEnrolling(string endpoint, string message) =>
         Update(_hub, "connecting", endpoint, "Information", message, null, ref _lastHubPeriodicLog, forceLog: true);
