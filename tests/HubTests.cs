@@ -1,12 +1,8 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using KopiaCentral.Agent;
 using KopiaCentral.Contracts;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Hosting.Internal;
 
 namespace KopiaCentral.Tests;
 
@@ -15,46 +11,31 @@ public sealed class HubTests : IDisposable
     private readonly int _port = StandIns.FreePort();
     private readonly Process _hubProcess;
     private readonly List<Process> _others = [];
-    private readonly string _root = StandIns.NewTempDir();
-    private readonly ServiceProvider _services;
+    private readonly AgentServices _agent;
     private readonly HttpClient _admin = new();
 
     public HubTests()
     {
         _hubProcess = StandIns.StartHub(_port);
         _admin.BaseAddress = new Uri($"http://127.0.0.1:{_port}/");
-        // Registered as Program.cs registers them.
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IHostEnvironment>(new HostingEnvironment { ContentRootPath = _root });
-        services.Configure<AgentOptions>(o =>
-        {
-            o.HubUrl = $"http://127.0.0.1:{_port}";
-            o.EnrollmentToken = "tok-1";
-        });
-        services.AddSingleton<AgentStateStore>();
-        services.AddSingleton<HubConnectionSettings>();
-        services.AddSingleton<ConnectionStatusService>();
-        services.AddSingleton<HubEnrollmentService>();
-        services.AddHttpClient<HubApiClient>();
-        _services = services.BuildServiceProvider();
+        _agent = new AgentServices(AgentServices.Settings(kopiaPort: 1, hubPort: _port));
     }
 
     public void Dispose()
     {
-        _services.Dispose();
+        _agent.Dispose();
         StandIns.Stop(_hubProcess);
         _others.ForEach(StandIns.Stop);
     }
 
-    private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    private T Get<T>() where T : notnull => _agent.Get<T>();
 
     [Fact]
     public async Task EnrolmentIsSavedAndTheHeartbeatReachesTheHub()
     {
         var state = await Get<HubEnrollmentService>().EnrollAsync(CancellationToken.None);
 
-        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(_root, "state", "agent-state.json")))!;
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(_agent.Root, "state", "agent-state.json")))!;
         Assert.Equal(state.AgentId, (Guid)saved["AgentId"]!);
         Assert.False(string.IsNullOrEmpty((string?)saved["ApiKey"]));
 

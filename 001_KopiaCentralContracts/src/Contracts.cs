@@ -446,6 +446,30 @@ public sealed class HeartbeatRequest
     public List<DailyBackupStatusDto> BackupHistory { get; set; } = new();
     public List<SnapshotInfoDto> Snapshots { get; set; } = new();
     public List<string> SupportedCommands { get; set; } = new();
+
+    /// <summary>Upload traffic of the cloud archive since the previous heartbeat.</summary>
+    public CloudArchiveTrafficDto? CloudArchiveTraffic { get; set; }
+
+    /// <summary>Full re-read snapshots, one entry per source.</summary>
+    public List<FullHashJobStatusDto> FullHashJobs { get; set; } = new();
+}
+
+public sealed class CloudArchiveTrafficDto
+{
+    public DateTimeOffset SinceUtc { get; set; }
+    public DateTimeOffset UntilUtc { get; set; }
+    public long UploadedBytes { get; set; }
+    public int UploadedObjects { get; set; }
+}
+
+public sealed class FullHashJobStatusDto
+{
+    public string Path { get; set; } = "";
+    public bool Running { get; set; }
+    public DateTimeOffset? LastFullHashUtc { get; set; }
+    public DateTimeOffset? LastAttemptUtc { get; set; }
+    public DateTimeOffset? NextFullHashUtc { get; set; }
+    public string? Error { get; set; }
 }
 
 public sealed class StorageUsageDto

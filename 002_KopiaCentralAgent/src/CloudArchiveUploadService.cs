@@ -53,6 +53,9 @@ public sealed class CloudArchiveUploadService
     private int _connectionTestInFlight;
     private readonly SemaphoreSlim _uploadGate = new(1, 1);
     private int _queueWorkerRunning;
+    private long _trafficBytes;
+    private int _trafficObjects;
+    private DateTimeOffset _trafficSinceUtc = DateTimeOffset.UtcNow;
 
     public CloudArchiveUploadService(
         CloudArchiveConfigStore configStore,
@@ -70,6 +73,35 @@ public sealed class CloudArchiveUploadService
         _repoLocator = repoLocator;
         _kopia = kopia;
         _logger = logger;
+    }
+
+    /// <summary>Upload traffic counted since the previous call; the count starts again.</summary>
+    public CloudArchiveTrafficDto DrainTraffic()
+    {
+        var now = DateTimeOffset.UtcNow;
+        lock (_statusGate)
+        {
+            var traffic = new CloudArchiveTrafficDto
+            {
+                SinceUtc = _trafficSinceUtc,
+                UntilUtc = now,
+                UploadedBytes = _trafficBytes,
+                UploadedObjects = _trafficObjects,
+            };
+            _trafficBytes = 0;
+            _trafficObjects = 0;
+            _trafficSinceUtc = now;
+            return traffic;
+        }
+    }
+
+    private void CountTraffic(long bytes)
+    {
+        lock (_statusGate)
+        {
+            _trafficBytes += bytes;
+            _trafficObjects++;
+        }
     }
 
     public CloudArchiveStatusDto GetStatus()
@@ -1307,7 +1339,7 @@ public sealed class CloudArchiveUploadService
         return Convert.ToHexStringLower(hash);
     }
 
-    private static async Task<bool> UploadArchiveAsync(
+    private async Task<bool> UploadArchiveAsync(
         IAmazonS3 client,
         CloudArchiveOptions opt,
         string archivePath,
@@ -1353,6 +1385,7 @@ public sealed class CloudArchiveUploadService
         try
         {
             await transfer.UploadAsync(request, ct);
+            CountTraffic(new FileInfo(archivePath).Length);
             return true;
         }
         finally
@@ -1635,6 +1668,7 @@ public sealed class CloudArchiveUploadService
         if (info.Length >= MultipartThresholdBytes)
         {
             await UploadMultipartAsync(client, opt, localPath, key, info, metadata, ct);
+            CountTraffic(info.Length);
 
             return true;
         }
@@ -1655,6 +1689,7 @@ public sealed class CloudArchiveUploadService
         }
 
         await client.PutObjectAsync(request, ct);
+        CountTraffic(info.Length);
 
         return true;
     }

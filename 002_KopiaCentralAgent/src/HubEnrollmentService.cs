@@ -10,6 +10,7 @@ public sealed class HubEnrollmentService(
     HubConnectionSettings connection,
     AgentStateStore stateStore,
     ConnectionStatusService connections,
+    FullHashSnapshotService fullHash,
     IOptions<AgentOptions> options,
     ILogger<HubEnrollmentService> logger)
 {
@@ -59,9 +60,13 @@ public sealed class HubEnrollmentService(
         return await EnrollOnceAsync(enrollmentToken, ct);
     }
 
+    /// <summary>Hands the hub's full re-read switch and interval on; null means no change.</summary>
     public Task<AgentPersistedState> ApplyHeartbeatResponseAsync(
         AgentPersistedState state, HeartbeatResponse response, HubApiClient hubClient, CancellationToken ct)
-        => Task.FromResult(state);
+    {
+        fullHash.Configure(response.FullHashEnabled, response.FullHashIntervalDays);
+        return Task.FromResult(state);
+    }
 
     private async Task<AgentPersistedState> EnrollOnceAsync(string? enrollmentToken, CancellationToken ct)
     {
