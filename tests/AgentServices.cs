@@ -1,10 +1,9 @@
 using KopiaCentral.Agent;
+using KopiaCentral.Contracts;
 using KopiaCentral.KopiaClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Hosting.Internal;
 
 namespace KopiaCentral.Tests;
 
@@ -15,17 +14,15 @@ namespace KopiaCentral.Tests;
 internal sealed class AgentServices : IDisposable
 {
     public string Root { get; } = StandIns.NewTempDir();
-    public ServiceProvider Provider { get; }
+    private readonly IHost _host;
+    public IServiceProvider Provider => _host.Services;
 
     public AgentServices(Dictionary<string, string?> settings)
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddSingleton<IHostEnvironment>(new HostingEnvironment
-        {
-            ContentRootPath = Root, ContentRootFileProvider = new PhysicalFileProvider(Root), EnvironmentName = "Production",
-        });
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = Root, DisableDefaults = true });
+        builder.Configuration.AddInMemoryCollection(settings);
+        var configuration = builder.Configuration;
+        var services = builder.Services;
         services.AddLogging();
         services.Configure<AgentOptions>(configuration.GetSection("Agent"));
         services.Configure<KopiaServerOptions>(configuration.GetSection("Kopia"));
@@ -43,6 +40,7 @@ internal sealed class AgentServices : IDisposable
         services.AddSingleton<MySqlActiveRunStore>();
         services.AddSingleton<DiskImageConfigStore>();
         services.AddSingleton<DiskImageSmbCredentialStore>();
+        services.AddSingleton<DiskImageRunHistoryStore>();
         services.AddSingleton<DiskImageActiveRunStore>();
         services.AddSingleton<CloudArchiveConfigStore>();
         services.AddSingleton<CloudArchiveQueueStore>();
@@ -61,13 +59,15 @@ internal sealed class AgentServices : IDisposable
         services.AddSingleton<KopiaRepositoryConfigureService>();
         services.AddSingleton<KopiaUiFixedPortConfigurator>();
         services.AddSingleton<MySqlBackupService>();
+        services.AddSingleton<DiskImageService>();
         services.AddSingleton<DiskUsageProbe>();
         services.AddSingleton<FilesystemBrowser>();
         services.AddSingleton<SoftwareUpdateService>();
         services.AddSingleton<AgentCommandProgressReporter>();
+        services.AddSingleton<CommandExecutor>();
         services.AddKopiaApiClient();
         services.AddHttpClient<HubApiClient>();
-        Provider = services.BuildServiceProvider();
+        _host = builder.Build();
     }
 
     /// <summary>Settings for a Kopia stand-in on <paramref name="kopiaPort"/> and a hub on <paramref name="hubPort"/>.</summary>
@@ -83,5 +83,14 @@ internal sealed class AgentServices : IDisposable
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
 
-    public void Dispose() => Provider.Dispose();
+    /// <summary>Runs a hub command through CommandExecutor, with its payload as JSON.</summary>
+    public Task<(bool success, string message)> RunAsync(string type, object? payload = null) =>
+        Get<CommandExecutor>().ExecuteAsync(new AgentCommandDto
+        {
+            Id = Guid.NewGuid(),
+            Type = type,
+            Payload = payload is null ? null : System.Text.Json.JsonSerializer.SerializeToElement(payload),
+        }, CancellationToken.None);
+
+    public void Dispose() => _host.Dispose();
 }

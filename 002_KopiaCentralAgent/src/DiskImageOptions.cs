@@ -39,4 +39,10 @@ public sealed class DiskImageOptions
 
     /// <summary>Utente DOMINIO\utente per accesso SMB alla share (password per-agent per enrollment).</summary>
     public string? SmbUserName { get; set; }
+
+    /// <summary>
+    /// Imaging tool run once per volume as «tool VOLUME TARGET.vhdx»; empty = volume-image(.exe)
+    /// found on PATH. Read from appsettings only.
+    /// </summary>
+    public string? ImageToolPath { get; set; }
 }
