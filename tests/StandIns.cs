@@ -23,6 +23,35 @@ internal static class StandIns
         return process;
     }
 
+    /// <summary>
+    /// Starts the real agent (Program.cs) from a copy of its build output in a new folder, its
+    /// content root, with settings given as environment variables ("Section__Key").
+    /// </summary>
+    public static (Process Process, string Folder) StartAgent(Dictionary<string, string> settings, int dashboardPort)
+    {
+        var folder = NewTempDir();
+        var build = Path.Combine(RepoRoot, "002_KopiaCentralAgent", "bin", "Debug", "net10.0");
+        foreach (var file in Directory.EnumerateFiles(build, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(folder, Path.GetRelativePath(build, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = folder };
+        psi.ArgumentList.Add(Path.Combine(folder, "KopiaCentral.Agent.dll"));
+        foreach (var (key, value) in settings)
+            psi.Environment[key] = value;
+        psi.Environment["LocalDashboard__Enabled"] = "true";
+        psi.Environment["LocalDashboard__Url"] = $"http://127.0.0.1:{dashboardPort}";
+        var process = Process.Start(psi)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        WaitForPort(dashboardPort);
+        return (process, folder);
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

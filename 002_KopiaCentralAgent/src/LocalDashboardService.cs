@@ -204,7 +204,7 @@ public sealed class LocalDashboardService
         try
         {
             hubInfo = _hubConnection.GetInfo();
-            connSnapshot = _connections.GetSnapshot(recentLimit: 50);
+            connSnapshot = _connections.GetSnapshot(take: 50);
         }
         catch (Exception ex)
         {
@@ -274,7 +274,7 @@ public sealed class LocalDashboardService
             await ProbeConnectionsAsync(ct);
         }
 
-        return _connections.GetSnapshot(recentLimit: 300);
+        return _connections.GetSnapshot(take: 300);
     }
 
     /// <summary>
