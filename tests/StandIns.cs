@@ -33,6 +33,9 @@ internal static class StandIns
         var build = Path.Combine(RepoRoot, "002_KopiaCentralAgent", "bin", "Debug", "net10.0");
         foreach (var file in Directory.EnumerateFiles(build, "*", SearchOption.AllDirectories))
         {
+            // Only the build: not the state of a try run from the same folder.
+            if (Path.GetRelativePath(build, file).StartsWith("state" + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                continue;
             var target = Path.Combine(folder, Path.GetRelativePath(build, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);

@@ -142,8 +142,13 @@ public sealed class AgentWorker : BackgroundService
                 var heartbeat = await BuildHeartbeatAsync(kopiaManagementEnabled, stoppingToken);
                 heartbeat.CloudArchiveTraffic = _cloudArchive.DrainTraffic();
                 heartbeat.FullHashJobs = _fullHashSnapshot.GetJobStatuses();
-                var watch = _supervisor.GetSnapshot();
-                ApplyKopiaWatchdogToHeartbeat(heartbeat, watch);
+                // The watchdog is suspended while Kopia management is off.
+                var watch = kopiaManagementEnabled ? await _supervisor.MonitorAndRecoverAsync(stoppingToken) : _supervisor.GetSnapshot();
+                if (kopiaManagementEnabled)
+                {
+                    ApplyKopiaWatchdogToHeartbeat(heartbeat, watch);
+                    _supervisor.AppendLiveDiagnostics(heartbeat.Errors, watch);
+                }
                 var response = await _hub.SendHeartbeatAsync(state.AgentId, state.ApiKey, heartbeat, stoppingToken);
                 state = await _enrollment.ApplyHeartbeatResponseAsync(state, response, _hub, stoppingToken);
                 _connections.RecordHubSuccess(_hubConnection.EffectiveHubUrl, _stateStore.GetSavedHubUrl());
@@ -175,6 +180,8 @@ public sealed class AgentWorker : BackgroundService
                 _logger.LogWarning(ex, "Heartbeat non riuscito ({Url})", hub);
             }
 
+            RunScheduledJobs(kopiaManagementEnabled, stoppingToken);
+
             try
             {
                 await heartbeatTimer.WaitForNextTickAsync(stoppingToken);
@@ -188,6 +195,19 @@ public sealed class AgentWorker : BackgroundService
         // The poll loop ends on cancellation without throwing, so waiting here lets it finish
         // before the service stops.
         await commandTask;
+    }
+
+    /// <summary>
+    /// Scheduled jobs start in the background, whether or not the hub answered; each one skips the
+    /// cycle while its own run is still going. Snapshots use the sources of the last heartbeat.
+    /// </summary>
+    private void RunScheduledJobs(bool kopiaManagementEnabled, CancellationToken ct)
+    {
+        if (kopiaManagementEnabled)
+            _ = _snapshotSchedule.TryRunScheduledAsync(_lastSources, ct);
+        _ = _mysql.TryRunScheduledAsync(ct);
+        _ = _diskImage.TryRunScheduledAsync(ct);
+        _ = _folderS3.TryRunScheduledAsync(ct);
     }
 
     /// <summary>

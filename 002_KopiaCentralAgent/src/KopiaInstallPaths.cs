@@ -8,12 +8,13 @@ namespace KopiaCentral.Agent;
 /// </summary>
 internal static class KopiaInstallPaths
 {
-    public static string MachineWideKopiaDir =>
-        Path.Combine(
+    public static string MachineWideKopiaDir => OperatingSystem.IsWindows()
+        ? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "KopiaCentral", "Kopia");
+            "KopiaCentral", "Kopia")
+        : Path.Combine(AppContext.BaseDirectory, "state", "Kopia");
 
-    public static string MachineWideKopiaExe => Path.Combine(MachineWideKopiaDir, "kopia.exe");
+    public static string MachineWideKopiaExe => Path.Combine(MachineWideKopiaDir, OperatingSystem.IsWindows() ? "kopia.exe" : "kopia");
 
     /// <summary>
     /// Search order: explicit path, machine-wide copy, PATH, then known KopiaUI install folders.
