@@ -392,8 +392,12 @@ sealed class Repository
         ["path"] = s["path"]?.GetValue<string>(),
     };
 
-    private static string Key(JsonNode s) =>
-        $"{s["userName"]?.GetValue<string>()}@{s["host"]?.GetValue<string>()}:{s["path"]?.GetValue<string>()}";
+    // A source named without user or host is the local one.
+    private string Key(JsonNode s) =>
+        $"{Or(s["userName"], _userName)}@{Or(s["host"], _host)}:{s["path"]?.GetValue<string>()}";
+
+    private static string Or(JsonNode? value, string fallback) =>
+        string.IsNullOrEmpty(value?.GetValue<string>()) ? fallback : value.GetValue<string>();
 
     private string PolicyKey(string path, string? userName, string? host) =>
         $"{userName ?? _userName}@{host ?? _host}:{path}";
