@@ -40,8 +40,8 @@ internal static class StandIns
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = folder };
-        psi.ArgumentList.Add(Path.Combine(folder, "KopiaCentral.Agent.dll"));
+        // The executable itself, as the service manager starts it: its folder is the install folder.
+        var psi = new ProcessStartInfo(Path.Combine(folder, "KopiaCentral.Agent")) { RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = folder };
         foreach (var (key, value) in settings)
             psi.Environment[key] = value;
         psi.Environment["LocalDashboard__Enabled"] = "true";

@@ -8,8 +8,9 @@ namespace KopiaCentral.Agent;
 internal static class KopiaRepositoryPasswordStore
 {
     private static readonly string PasswordFilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "KopiaCentral",
+        OperatingSystem.IsWindows()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "KopiaCentral")
+            : Path.Combine(AppContext.BaseDirectory, "state"),
         "kopia-repository-password.txt");
 
     public static bool IsConfigured(string? configuredPassword) =>

@@ -206,6 +206,13 @@ public sealed class SoftwareUpdateService
                 """.Replace("setlocal", "setlocal EnableDelayedExpansion"),
                 ct);
 
+            // The hand-over (cmd, sc, xcopy) is the Windows service manager's work.
+            if (!OperatingSystem.IsWindows())
+            {
+                await _progress.ReportAsync($"Pacchetto pronto in {staging}; lo script {script} richiede il servizio Windows.", 100, ct);
+                return $"Aggiornamento preparato in {staging} (da {current}): il passaggio al nuovo agent richiede il servizio Windows ({script}).";
+            }
+
             var psi = new ProcessStartInfo
             {
                 FileName = Environment.GetEnvironmentVariable("ComSpec") ?? "cmd.exe",
