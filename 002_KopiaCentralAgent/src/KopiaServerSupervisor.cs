@@ -430,7 +430,7 @@ public sealed class KopiaServerSupervisor : IDisposable
         // A blank UI user becomes "kopia"; a blank UI password reuses the control password.
         var uiUser = string.IsNullOrWhiteSpace(opt.UiUsername) ? "kopia" : opt.UiUsername;
         var uiPass = string.IsNullOrWhiteSpace(opt.UiPassword) ? opt.ControlPassword : opt.UiPassword;
-        var bindAddress = NormalizeServerAddress(opt.ServerAddress);
+        var bindAddress = KopiaFixedPortHelper.NormalizeBaseUrl(opt);
         var configFile = KopiaInstallPaths.FindRepositoryConfig(opt.ConfigFile);
 
         var args = new List<string>
@@ -569,15 +569,6 @@ public sealed class KopiaServerSupervisor : IDisposable
             _logger.LogDebug(ex, "Probe autenticazione Kopia fallito");
             return false;
         }
-    }
-
-    private static string NormalizeServerAddress(string serverAddress)
-    {
-        if (string.IsNullOrWhiteSpace(serverAddress))
-            return "http://127.0.0.1:51515";
-        if (!serverAddress.Contains("://", StringComparison.Ordinal))
-            return "http://" + serverAddress;
-        return serverAddress;
     }
 
     private void StopExternalKopiaProcesses()

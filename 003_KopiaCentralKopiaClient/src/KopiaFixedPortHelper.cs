@@ -5,19 +5,23 @@ namespace KopiaCentral.KopiaClient;
 /// <summary>Fixed-port mode: the Kopia server always listens on Kopia:ServerAddress.</summary>
 public static class KopiaFixedPortHelper
 {
-    /// <summary>Base URL of the fixed address; "127.0.0.1:51515" gives "http://127.0.0.1:51515".</summary>
+    /// <summary>
+    /// Address the server is started on and the base URL of fixed-port mode: "127.0.0.1:51515"
+    /// gives "http://127.0.0.1:51515", and a blank address the default one.
+    /// </summary>
     public static string NormalizeBaseUrl(KopiaServerOptions options)
     {
-        var address = string.IsNullOrWhiteSpace(options.ServerAddress) ? "127.0.0.1:51515" : options.ServerAddress.Trim();
-        if (!address.Contains("://", StringComparison.Ordinal))
-            address = "http://" + address;
-        return address.TrimEnd('/');
+        if (string.IsNullOrWhiteSpace(options.ServerAddress))
+            return "http://127.0.0.1:51515";
+        if (!options.ServerAddress.Contains("://", StringComparison.Ordinal))
+            return "http://" + options.ServerAddress;
+        return options.ServerAddress;
     }
 
     /// <summary>Points the options, and the stored endpoint, at the fixed address.</summary>
     public static void SyncFixedEndpoint(KopiaServerOptions options)
     {
-        var url = NormalizeBaseUrl(options);
+        var url = NormalizeBaseUrl(options).TrimEnd('/');
         options.BaseUrl = url;
         if (!string.Equals(KopiaEndpointStore.LoadBaseUrl(), url, StringComparison.OrdinalIgnoreCase))
             KopiaEndpointStore.SaveBaseUrl(url);
