@@ -10,9 +10,9 @@ public sealed class HubConnectionSettings(IOptions<AgentOptions> options, AgentS
 {
     private readonly object _gate = new();
 
-    public string EffectiveHubUrl => (LoadState()?.HubUrlOverride ?? options.Value.HubUrl ?? "").Trim().TrimEnd('/');
+    public string EffectiveHubUrl => HubUrlOf(LoadState());
 
-    public string EffectiveEnrollmentToken => LoadState()?.EnrollmentTokenOverride ?? options.Value.EnrollmentToken;
+    public string EffectiveEnrollmentToken => TokenOf(LoadState());
 
     /// <summary>Saves <paramref name="url"/> as the hub URL; false when it is blank or already in use.</summary>
     public bool SetHubUrl(string url)
@@ -20,9 +20,10 @@ public sealed class HubConnectionSettings(IOptions<AgentOptions> options, AgentS
         var normalized = NormalizeUrl(url);
         lock (_gate)
         {
-            if (string.Equals(normalized, EffectiveHubUrl, StringComparison.OrdinalIgnoreCase))
+            var state = LoadState();
+            if (string.Equals(normalized, HubUrlOf(state), StringComparison.OrdinalIgnoreCase))
                 return false;
-            var state = LoadState() ?? new AgentPersistedState();
+            state ??= new AgentPersistedState();
             state.HubUrlOverride = normalized;
             stateStore.Save(state);
             return true;
@@ -56,13 +57,18 @@ public sealed class HubConnectionSettings(IOptions<AgentOptions> options, AgentS
         var state = LoadState();
         return new HubConnectionInfo
         {
-            HubUrl = EffectiveHubUrl,
+            HubUrl = HubUrlOf(state),
             DefaultHubUrl = options.Value.HubUrl.TrimEnd('/'),
-            EnrollmentTokenConfigured = !string.IsNullOrWhiteSpace(EffectiveEnrollmentToken),
+            EnrollmentTokenConfigured = !string.IsNullOrWhiteSpace(TokenOf(state)),
             HasOverride = !string.IsNullOrWhiteSpace(state?.HubUrlOverride) || !string.IsNullOrWhiteSpace(state?.EnrollmentTokenOverride),
             AgentId = state is { AgentId: var id } && id != Guid.Empty ? id : null,
         };
     }
+
+    private string HubUrlOf(AgentPersistedState? state) =>
+        (state?.HubUrlOverride ?? options.Value.HubUrl ?? "").Trim().TrimEnd('/');
+
+    private string TokenOf(AgentPersistedState? state) => state?.EnrollmentTokenOverride ?? options.Value.EnrollmentToken;
 
     private AgentPersistedState? LoadState()
     {
