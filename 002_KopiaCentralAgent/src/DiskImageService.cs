@@ -68,6 +68,7 @@ public sealed class DiskImageService(
         }
 
         var runs = runHistory.List();
+        var lastAttempt = LastAttemptUtc(state, runs);
         var status = new DiskImageStatusDto
         {
             Enabled = opt.Enabled,
@@ -85,9 +86,9 @@ public sealed class DiskImageService(
             KeepCount = opt.KeepCount,
             RobocopyLimitMbps = opt.RobocopyLimitMbps,
             LastImageUtc = state?.LastDiskImageUtc,
-            LastAttemptUtc = LastAttemptUtc(state, runs),
+            LastAttemptUtc = lastAttempt,
             NextImageUtc = opt.Enabled
-                ? ScheduledRun.NextUtc(opt.ScheduleTime, opt.ScheduleEveryDays, state?.LastDiskImageUtc, LastAttemptUtc(state, runs), DateTimeOffset.UtcNow)
+                ? ScheduledRun.NextUtc(opt.ScheduleTime, opt.ScheduleEveryDays, state?.LastDiskImageUtc, lastAttempt, DateTimeOffset.UtcNow)
                 : null,
             LastImagePath = state?.LastDiskImagePath,
             LastImageSizeBytes = state?.LastDiskImageSizeBytes,
