@@ -32,9 +32,7 @@ public sealed class FullHashSnapshotStore
         {
             var state = Load();
             change(state);
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(state, JsonOptions));
-            File.Move(tmp, _path, overwrite: true);
+            JsonStateFile.Write(_path, state, JsonOptions);
         }
     }
 

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace KopiaCentral.Agent;
 
-/// <summary>Reads the JSON state files that the stores write atomically (temp file, then move).</summary>
+/// <summary>Reads and writes the JSON state files of the stores, written atomically (temp file, then move).</summary>
 internal static class JsonStateFile
 {
     /// <summary>Null when the file is missing or cannot be read or parsed; the store starts empty.</summary>
@@ -19,5 +19,12 @@ internal static class JsonStateFile
             logger.LogWarning(ex, "File di stato non leggibile: {Path}", path);
             return null;
         }
+    }
+
+    public static void Write<T>(string path, T value, JsonSerializerOptions options)
+    {
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(value, options));
+        File.Move(tmp, path, overwrite: true);
     }
 }

@@ -53,9 +53,7 @@ public sealed class SourceScheduleStore
         {
             var entries = Load();
             change(entries);
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(entries, JsonOptions));
-            File.Move(tmp, _path, overwrite: true);
+            JsonStateFile.Write(_path, entries, JsonOptions);
         }
     }
 
