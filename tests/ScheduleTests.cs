@@ -49,6 +49,10 @@ public sealed class ScheduleTests : IDisposable
     public async Task DueFullReReadRunsAndIsRecordedWithItsKindAndNextDate()
     {
         var source = await NewSourceAsync();
+        var kopia = _agent.Get<KopiaApiClient>();
+        // A snapshot of the same source finished just before the re-read is not the re-read's own.
+        await kopia.TriggerSnapshotAsync(source.Path, source.UserName, source.Host);
+        var earlier = await WaitForSnapshotAsync(source);
         var fullHash = _agent.Get<FullHashSnapshotService>();
         // The hub switches the job on through the heartbeat response.
         await _agent.Get<HubEnrollmentService>().ApplyHeartbeatResponseAsync(new AgentPersistedState(),
@@ -57,15 +61,17 @@ public sealed class ScheduleTests : IDisposable
 
         await _agent.Get<SnapshotScheduleService>().TryRunScheduledAsync([source]);
 
-        var snapshot = await WaitForSnapshotAsync(source);
+        var snapshot = Assert.Single(await kopia.ListSnapshotsAsync(source.Path, source.UserName, source.Host), s => s.Id != earlier.Id);
         Assert.Equal(SnapshotTriggerKinds.FullHash, _agent.Get<SnapshotTriggerStore>().Describe(source.Path, snapshot.StartTime));
         fullHash.ApplyTo(source);
-        Assert.NotNull(source.LastFullHashUtc);
+        Assert.Equal(snapshot.EndTime, source.LastFullHashUtc);
         Assert.Null(source.FullHashError);
         Assert.Equal(source.LastFullHashUtc!.Value.AddDays(7), source.NextFullHashUtc);
         Assert.False(fullHash.IsDue(source, DateTimeOffset.UtcNow.AddDays(6)));
         Assert.True(fullHash.IsDue(source, DateTimeOffset.UtcNow.AddDays(8)));
-        Assert.Equal(source.Path, Assert.Single(fullHash.GetJobStatuses()).Path);
+        Assert.Equal(source.Path, Assert.Single(fullHash.GetJobStatuses([source])).Path);
+        // A source the agent no longer has is not listed.
+        Assert.Empty(fullHash.GetJobStatuses([]));
     }
 
     [Fact]

@@ -141,7 +141,7 @@ public sealed class AgentWorker : BackgroundService
 
                 var heartbeat = await BuildHeartbeatAsync(kopiaManagementEnabled, stoppingToken);
                 heartbeat.CloudArchiveTraffic = _cloudArchive.DrainTraffic();
-                heartbeat.FullHashJobs = _fullHashSnapshot.GetJobStatuses();
+                heartbeat.FullHashJobs = _fullHashSnapshot.GetJobStatuses(_lastSources);
                 // The watchdog is suspended while Kopia management is off.
                 var watch = kopiaManagementEnabled ? await _supervisor.MonitorAndRecoverAsync(stoppingToken) : _supervisor.GetSnapshot();
                 if (kopiaManagementEnabled)

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using KopiaCentral.Contracts;
 using KopiaCentral.KopiaClient;
 
@@ -19,7 +18,6 @@ public sealed class FullHashSnapshotService(
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan MaxWait = TimeSpan.FromHours(24);
 
-    private readonly ConcurrentDictionary<string, byte> _knownPaths = new(StringComparer.OrdinalIgnoreCase);
     private volatile string? _runningPath;
 
     public bool IsRunning => _runningPath is not null;
@@ -54,6 +52,9 @@ public sealed class FullHashSnapshotService(
         try
         {
             store.Update(state => Entry(state, path).LastAttemptUtc = requestedUtc);
+            // Snapshots that exist before the trigger are not the re-read's own.
+            var earlier = (await kopia.ListSnapshotsAsync(path, source.UserName, source.Host, all: true, ct))
+                .Select(s => s.Id).ToHashSet();
             triggers.Remember(path, SnapshotTriggerKinds.FullHash, requestedUtc);
             try
             {
@@ -71,7 +72,7 @@ public sealed class FullHashSnapshotService(
                 await Task.Delay(PollInterval, ct);
                 var snapshots = await kopia.ListSnapshotsAsync(path, source.UserName, source.Host, all: true, ct);
                 var done = snapshots
-                    .Where(s => s.StartTime >= requestedUtc - TimeSpan.FromMinutes(1) && s.EndTime is not null)
+                    .Where(s => !earlier.Contains(s.Id) && s.StartTime >= requestedUtc - TimeSpan.FromMinutes(1) && s.EndTime is not null)
                     .OrderBy(s => s.StartTime)
                     .FirstOrDefault();
                 if (done is null)
@@ -110,7 +111,6 @@ public sealed class FullHashSnapshotService(
 
     public void ApplyTo(SourceStatusDto source)
     {
-        _knownPaths.TryAdd(source.Path, 0);
         var state = store.Read();
         var entry = state.Sources.GetValueOrDefault(source.Path);
         source.LastFullHashUtc = entry?.LastSuccessUtc;
@@ -119,10 +119,11 @@ public sealed class FullHashSnapshotService(
         source.NextFullHashUtc = NextDueUtc(source.Path, state);
     }
 
-    public List<FullHashJobStatusDto> GetJobStatuses()
+    /// <summary>One job per source the agent has now.</summary>
+    public List<FullHashJobStatusDto> GetJobStatuses(IEnumerable<SourceStatusDto> sources)
     {
         var state = store.Read();
-        return _knownPaths.Keys.Union(state.Sources.Keys, StringComparer.OrdinalIgnoreCase)
+        return sources.Select(s => s.Path).Distinct(StringComparer.OrdinalIgnoreCase)
             .Order(StringComparer.OrdinalIgnoreCase)
             .Select(path =>
             {
