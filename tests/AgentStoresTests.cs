@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
 using KopiaCentral.Agent;
+using KopiaCentral.Contracts;
+using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -48,6 +50,34 @@ public class AgentStoresTests
         Assert.Equal(30, (int)root["Agent"]!["HeartbeatSeconds"]!);
         Assert.Equal("local", (string?)root["Kopia"]!["UiPassword"]);
         Assert.Equal(2, (int)root["DiskImage"]!["KeepCount"]!);
+
+        // An installed file that does not parse stops the merge and stays as it was.
+        var broken = """{"Agent":{"HubUrl":"http://mine",}}""";
+        File.WriteAllText(Path.Combine(dir, "appsettings.json"), broken);
+        Assert.Throws<InvalidOperationException>(() => AgentAppsettingsUpdater.MergeForUpdate(dir, packaged));
+        Assert.Equal(broken, File.ReadAllText(Path.Combine(dir, "appsettings.json")));
+    }
+
+    [Fact]
+    public void StateFileGivenAsABareNameLandsInTheWorkingFolder()
+    {
+        var store = new AgentStateStore(Options.Create(new AgentOptions { StateFile = "agent-state-bare.json" }), NewEnv());
+        Assert.Equal(Path.Combine(Directory.GetCurrentDirectory(), "agent-state-bare.json"), store.FilePath);
+    }
+
+    [Fact]
+    public void PerFolderSettingsKeepOneEntryWhateverTheCaseAfterAReload()
+    {
+        var env = NewEnv();
+        var cloud = new CloudArchiveConfigStore(Options.Create(new CloudArchiveOptions()), env);
+        cloud.Save(new CloudArchiveConfigurePayload { SourcePaths = [new() { Path = @"C:\Data", Enabled = true }] }, updateSecret: false);
+        cloud.Save(new CloudArchiveConfigurePayload { SourcePaths = [new() { Path = @"c:\data", Enabled = false }] }, updateSecret: false);
+        Assert.False(Assert.Single(cloud.GetEffective().SourcePaths).Value);
+
+        var folders = new FolderS3ConfigStore(env);
+        folders.RememberUpload(@"\\nas\docs", DateTimeOffset.UtcNow, 1, 10, null);
+        folders.RememberUpload(@"\\NAS\docs\", DateTimeOffset.UtcNow, 2, 20, null);
+        Assert.Equal(2, Assert.Single(folders.GetEffective().FolderStats).Value.LastFileCount);
     }
 
     [Fact]

@@ -1,8 +1,12 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using KopiaCentral.Agent;
 using KopiaCentral.Contracts;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 
 namespace KopiaCentral.Tests;
 
@@ -81,6 +85,23 @@ public sealed class HubTests : IDisposable
         // A wrong enrollment token fails the single attempt the dashboard makes.
         Get<HubConnectionSettings>().SaveConnection(null, "not-the-token", forceReenroll: true);
         await Assert.ThrowsAsync<HubAuthException>(() => Get<HubEnrollmentService>().EnsureEnrolledAsync(CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task EnrolmentRetriesAHubThatDoesNotAnswerUntilTheAgentStops()
+    {
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var agent = new AgentServices(AgentServices.Settings(kopiaPort: 1, hubPort: ((IPEndPoint)silent.LocalEndpoint).Port));
+        var hub = new HubApiClient(new HttpClient { Timeout = TimeSpan.FromSeconds(1) }, agent.Get<HubConnectionSettings>());
+        var enrollment = new HubEnrollmentService(hub, agent.Get<HubConnectionSettings>(), agent.Get<AgentStateStore>(),
+            agent.Get<ConnectionStatusService>(), agent.Get<FullHashSnapshotService>(), agent.Get<IOptions<AgentOptions>>(),
+            NullLogger<HubEnrollmentService>.Instance);
+
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => enrollment.EnrollAsync(stop.Token));
+        Assert.True(stop.IsCancellationRequested);
+        Assert.StartsWith("Registrazione Hub fallita", agent.Get<ConnectionStatusService>().GetSnapshot().Hub.LastError);
     }
 
     [Fact]

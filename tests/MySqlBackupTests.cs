@@ -47,6 +47,19 @@ public sealed class MySqlBackupTests : IClassFixture<MariaDbServer>, IDisposable
     }
 
     [Fact]
+    public async Task AFailureBeforeTheDumpsStartDoesNotBlockTheNextBackup()
+    {
+        await ConfigureAsync();
+        var stateFile = Path.Combine(_agent.Root, "state", "agent-state.json");
+        Directory.CreateDirectory(stateFile);
+        Assert.False((await _agent.RunAsync("mysql-backup")).success);
+
+        Directory.Delete(stateFile);
+        var (ok, message) = await _agent.RunAsync("mysql-backup");
+        Assert.True(ok, message);
+    }
+
+    [Fact]
     public async Task ListLeavesSystemDatabasesOut()
     {
         await ConfigureAsync();

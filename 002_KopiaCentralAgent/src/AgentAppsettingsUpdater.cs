@@ -20,16 +20,16 @@ public static class AgentAppsettingsUpdater
         // Base = impostazioni correnti sul Server; il pacchetto aggiunge solo chiavi mancanti (non sovrascrive valori locali).
         if (File.Exists(path))
         {
-            // If the existing file cannot be parsed, every local value is dropped and only the
-            // packaged template plus migrations are written.
+            // If the existing file cannot be read or parsed, this throws before anything is
+            // written, so the local values are never replaced by the bare template.
             try
             {
                 if (JsonNode.Parse(File.ReadAllText(path)) is JsonObject existing)
                     MergePreserveExisting(fresh, existing);
             }
-            catch
+            catch (Exception ex)
             {
-                /* file corrotto: resta solo il template del pacchetto */
+                throw new InvalidOperationException("appsettings.json installato non leggibile: " + ex.Message, ex);
             }
         }
 

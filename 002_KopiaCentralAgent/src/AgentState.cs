@@ -11,7 +11,7 @@ public sealed class AgentStateStore
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     /// <summary>
-    /// A configured StateFile is used as given. Otherwise the file goes under common application
+    /// A configured StateFile is used as given, a relative one under the working folder. Otherwise the file goes under common application
     /// data on Windows, or under the content root's "state" folder elsewhere.
     /// </summary>
     public AgentStateStore(IOptions<AgentOptions> options, IHostEnvironment env)
@@ -19,7 +19,7 @@ public sealed class AgentStateStore
         var configured = options.Value.StateFile;
         if (!string.IsNullOrWhiteSpace(configured))
         {
-            _path = configured;
+            _path = Path.GetFullPath(configured);
         }
         else
         {

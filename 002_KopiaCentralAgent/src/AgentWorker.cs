@@ -131,8 +131,8 @@ public sealed class AgentWorker : BackgroundService
                 // token comes with it. The continue skips the timer wait, so the next pass
                 // immediately pulls settings from the new hub.
                 if (settings.MigrateToUrl is not null
-                    && _hubConnection.SetHubUrl(settings.MigrateToUrl)
-                    && !string.IsNullOrWhiteSpace(settings.EnrollmentToken))
+                    && !string.IsNullOrWhiteSpace(settings.EnrollmentToken)
+                    && _hubConnection.SetHubUrl(settings.MigrateToUrl))
                 {
                     _logger.LogInformation("Migrazione Hub verso {Hub}", _hubConnection.EffectiveHubUrl);
                     state = await _enrollment.MigrateToHubAsync(settings.EnrollmentToken, stoppingToken);

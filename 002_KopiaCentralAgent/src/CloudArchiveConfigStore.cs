@@ -42,8 +42,9 @@ public sealed class CloudArchiveConfigStore
                 _cached = LoadUnlocked() ?? Clone(_defaults);
             // The non-short-circuit | makes both migrations run, and the file is written when
             // either changed. Defaults left at OptionsVersion 0 make the first read write the
-            // file.
-            if (MigrateLegacyGlacier(_cached) | MigrateUploadDefaults(_cached))
+            // file, unless a file exists that could not be read: that one is left as it is.
+            if ((MigrateLegacyGlacier(_cached) | MigrateUploadDefaults(_cached))
+                && (!File.Exists(_path) || LoadUnlocked() is not null))
                 PersistUnlocked(_cached);
             return Clone(_cached);
         }
@@ -53,9 +54,8 @@ public sealed class CloudArchiveConfigStore
     {
         lock (_gate)
         {
-            // Starts from the file, not the cache. An unreadable file starts from the defaults and
-            // is replaced by this write.
-            var current = LoadUnlocked() ?? Clone(_defaults);
+            // Starts from the file, not the cache. An unreadable file refuses the write.
+            var current = LoadForWriteUnlocked();
             current.Enabled = payload.Enabled;
             // Null leaves the name unchanged; a blank name clears it.
             if (payload.ClientName is not null)
@@ -161,7 +161,7 @@ public sealed class CloudArchiveConfigStore
         lock (_gate)
         {
             // Like Save, this reads the file rather than the cache, and each call rewrites it.
-            var current = LoadUnlocked() ?? Clone(_defaults);
+            var current = LoadForWriteUnlocked();
             mutate(current);
             PersistUnlocked(current);
         }
@@ -170,6 +170,8 @@ public sealed class CloudArchiveConfigStore
     private void PersistUnlocked(CloudArchiveOptions current)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        // The file holds the S3 secret access key.
+        KopiaRepositoryPasswordStore.RestrictToAdministrators(_path);
         File.WriteAllText(_path, JsonSerializer.Serialize(current, JsonOptions));
         _cached = Clone(current);
     }
@@ -220,6 +222,12 @@ public sealed class CloudArchiveConfigStore
             return null;
         }
     }
+
+    /// <summary>The defaults when there is no file yet; a file that exists but cannot be read throws.</summary>
+    private CloudArchiveOptions LoadForWriteUnlocked() =>
+        LoadUnlocked() ?? (File.Exists(_path)
+            ? throw new InvalidOperationException($"Config archivio cloud non leggibile: {_path}")
+            : Clone(_defaults));
 
     private static CloudArchiveOptions Clone(CloudArchiveOptions o)
     {

@@ -27,6 +27,8 @@ public sealed class CloudArchiveOptions
     /// <see cref="SourcesDefaultEnabled"/>.
     /// </summary>
 
+    // Filled into the instance above, so the comparer survives a reload.
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, bool> SourcePaths { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 

@@ -1287,10 +1287,16 @@ public sealed class CloudArchiveUploadService
             {
                 await using (input)
                 {
+                    // An entry cannot be removed from a zip being created, so the file is read
+                    // whole into a side file first: a read error leaves no partial entry behind.
+                    await using var staged = new FileStream(archivePath + ".part", FileMode.Create, FileAccess.ReadWrite,
+                        FileShare.None, 1024 * 1024, FileOptions.Asynchronous | FileOptions.DeleteOnClose);
+                    await input.CopyToAsync(staged, 1024 * 1024, ct);
+                    staged.Position = 0;
                     entry = archive.CreateEntry(file.Name, CompressionLevel.Optimal);
                     entry.LastWriteTime = NormalizeZipTimestamp(file.LastWriteTimeUtc);
                     await using var destination = entry.Open();
-                    await input.CopyToAsync(destination, 1024 * 1024, ct);
+                    await staged.CopyToAsync(destination, 1024 * 1024, ct);
                 }
 
                 uploaded.Add(file);

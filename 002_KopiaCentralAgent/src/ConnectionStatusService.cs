@@ -136,17 +136,19 @@ public sealed class ConnectionStatusService
         bool forceLog = false)
     {
         var now = DateTimeOffset.UtcNow;
-        var stateChanged = !string.Equals(snap.State, state, StringComparison.OrdinalIgnoreCase);
-        // Warnings count as errors here, so every warning is logged.
-        var isError = string.Equals(level, "Error", StringComparison.OrdinalIgnoreCase)
-                      || string.Equals(level, "Warning", StringComparison.OrdinalIgnoreCase);
-        // For example, unknown→connected logs as a state change and leaves lastPeriodic at
-        // MinValue, so the next unchanged success logs at once. After that it logs every 5
-        // minutes.
-        var periodicDue = !forceLog && !stateChanged && !isError && (now - lastPeriodic) >= PeriodicLogInterval;
-
+        // The previous state and the periodic timer are read under the same lock that updates
+        // them, so concurrent updates of one target each see the other's result.
         lock (_gate)
         {
+            var stateChanged = !string.Equals(snap.State, state, StringComparison.OrdinalIgnoreCase);
+            // Warnings count as errors here, so every warning is logged.
+            var isError = string.Equals(level, "Error", StringComparison.OrdinalIgnoreCase)
+                          || string.Equals(level, "Warning", StringComparison.OrdinalIgnoreCase);
+            // For example, unknown→connected logs as a state change and leaves lastPeriodic at
+            // MinValue, so the next unchanged success logs at once. After that it logs every 5
+            // minutes.
+            var periodicDue = !forceLog && !stateChanged && !isError && (now - lastPeriodic) >= PeriodicLogInterval;
+
             snap.State = state;
             snap.Endpoint = endpoint;
             snap.LastMessage = message;

@@ -9,8 +9,8 @@ namespace KopiaCentral.Agent;
 public sealed record DiskImageSmbCredential(string UserName, string Password);
 
 /// <summary>
-/// One credential per machine, kept in a single file encrypted with DPAPI LocalMachine scope. Any
-/// process on this machine can decrypt it, but no other machine can.
+/// One credential per machine, kept in a single file encrypted with DPAPI LocalMachine scope. Only
+/// SYSTEM, Administrators and the agent's account may read the file; no other machine can decrypt it.
 /// </summary>
 public sealed class DiskImageSmbCredentialStore
 {
@@ -74,6 +74,8 @@ public sealed class DiskImageSmbCredentialStore
         // Writing to a temp file and then moving it means a failed write never leaves a
         // half-written credential file in place.
         var tmp = _path + ".tmp";
+        // The move keeps the temp file's access list.
+        KopiaRepositoryPasswordStore.RestrictToAdministrators(tmp);
         File.WriteAllBytes(tmp, protectedBytes);
         File.Move(tmp, _path, overwrite: true);
     }

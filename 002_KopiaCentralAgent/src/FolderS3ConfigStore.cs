@@ -185,8 +185,10 @@ public sealed class FolderS3Persisted
         ScheduledRun.Latest(LastAttemptUtc, LastUploadUtc);
 
     /// <summary>
-    /// Case-insensitive, matching the key form Normalize produces.
+    /// Case-insensitive, matching the key form Normalize produces. Filled into this instance on
+    /// load, so the comparer survives a reload.
     /// </summary>
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, FolderS3FolderDto> FolderStats { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 }

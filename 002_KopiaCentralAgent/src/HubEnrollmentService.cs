@@ -25,7 +25,8 @@ public sealed class HubEnrollmentService(
             {
                 return await EnrollOnceAsync(null, ct);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            // Only the agent's stop ends the retries; a hub call that times out is retried too.
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 connections.RecordHubFailure(connection.EffectiveHubUrl, "Registrazione Hub fallita: " + ex.Message);
                 logger.LogWarning("Registrazione Hub fallita ({Url}): {Message}. Nuovo tentativo tra {Delay}s.",

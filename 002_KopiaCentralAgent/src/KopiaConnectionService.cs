@@ -160,6 +160,8 @@ public sealed class KopiaConnectionSettings
     private static void SavePending(KopiaConnectionPendingConfig config)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
+        // The file holds the UI and control passwords.
+        KopiaRepositoryPasswordStore.RestrictToAdministrators(ConfigPath);
         File.WriteAllText(ConfigPath, System.Text.Json.JsonSerializer.Serialize(config, JsonOptions));
     }
 

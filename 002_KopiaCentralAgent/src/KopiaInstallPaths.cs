@@ -1,4 +1,7 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
 
 namespace KopiaCentral.Agent;
 
@@ -71,12 +74,13 @@ internal static class KopiaInstallPaths
                 File.Copy(file, Path.Combine(MachineWideKopiaDir, name), overwrite: true);
             }
 
-            // On failure the caller still gets a runnable exe, the original. Files already copied
-            // stay in place.
+            // On failure the caller still gets a runnable exe, the original. The copied exe is
+            // removed, so the next call copies the whole folder again.
             return File.Exists(MachineWideKopiaExe) ? MachineWideKopiaExe : sourceExe;
         }
         catch
         {
+            try { File.Delete(MachineWideKopiaExe); } catch { }
             return sourceExe;
         }
     }
@@ -121,7 +125,27 @@ internal static class KopiaInstallPaths
             if (name is "Public" or "Default" or "Default User" or "All Users")
                 continue;
 
-            yield return Path.Combine(userDir, "AppData", "Local", "Programs", "KopiaUI", "resources", "server", "kopia.exe");
+            var candidate = Path.Combine(userDir, "AppData", "Local", "Programs", "KopiaUI", "resources", "server", "kopia.exe");
+            // A profile's files are its user's to change, and the agent copies and runs the
+            // executable for the whole machine: only one owned by SYSTEM or Administrators is taken.
+            if (OperatingSystem.IsWindows() && !IsOwnedByAdministrators(candidate))
+                continue;
+            yield return candidate;
+        }
+    }
+
+    [SupportedOSPlatform("windows")]
+    private static bool IsOwnedByAdministrators(string file)
+    {
+        try
+        {
+            var owner = new FileInfo(file).GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+            return owner is not null
+                   && (owner.IsWellKnown(WellKnownSidType.LocalSystemSid) || owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
+        }
+        catch
+        {
+            return false;
         }
     }
 

@@ -68,6 +68,22 @@ internal static class KopiaRepositoryPasswordStore
         File.WriteAllText(PasswordFilePath, trimmed);
     }
 
+    /// <summary>
+    /// Gives a file that will hold secrets the same access list as the password file, before any
+    /// content is written to it. Off Windows the state folder's own permissions apply.
+    /// </summary>
+    internal static void RestrictToAdministrators(string path)
+    {
+        if (!OperatingSystem.IsWindows())
+            return;
+        var file = new FileInfo(path);
+        if (!file.Exists)
+            file.Create(FileMode.CreateNew, FileSystemRights.WriteData, FileShare.None, 4096, FileOptions.None, CreatePasswordFileSecurity())
+                .Dispose();
+        else
+            file.SetAccessControl(CreatePasswordFileSecurity());
+    }
+
     [SupportedOSPlatform("windows")]
     private static FileSecurity CreatePasswordFileSecurity()
     {

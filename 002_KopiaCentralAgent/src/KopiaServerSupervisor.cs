@@ -512,16 +512,18 @@ public sealed class KopiaServerSupervisor : IDisposable
 
     private void AttachProcessHandlers(Process proc)
     {
+        // Redirected output is drained while the server runs, so it never blocks on a full pipe,
+        // and kept for crash diagnostics once it has ended.
+        var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         // Exited is raised only with EnableRaisingEvents set.
         proc.EnableRaisingEvents = true;
         proc.Exited += (_, _) =>
         {
             try
             {
-                // Redirected output is read only once the process has ended, then kept for crash
-                // diagnostics.
-                var stdout = proc.StandardOutput.ReadToEnd();
-                var stderr = proc.StandardError.ReadToEnd();
+                var stdout = stdoutTask.GetAwaiter().GetResult();
+                var stderr = stderrTask.GetAwaiter().GetResult();
                 var combined = string.Join("\n", new[] { stdout, stderr }.Where(s => !string.IsNullOrWhiteSpace(s)));
                 lock (_processLock)
                     _lastProcessOutput = combined;

@@ -284,7 +284,6 @@ public sealed class LocalDashboardService
     private async Task ProbeConnectionsAsync(CancellationToken ct)
     {
         var hubUrl = _hubConnection.EffectiveHubUrl;
-        var kopiaUrl = _kopiaOptions.Value.BaseUrl;
 
         var state = _stateStore.Load();
         if (state is not null && state.AgentId != Guid.Empty && !string.IsNullOrWhiteSpace(state.ApiKey))
@@ -315,17 +314,17 @@ public sealed class LocalDashboardService
         {
             var status = await _kopia.GetStatusAsync(ct);
             var version = await _kopia.TryGetVersionAsync(ct);
-            // Recorded as a success whenever the API answers. Whether the repository is open
-            // travels in the connected flag.
+            // Recorded as a success whenever the API answers, against the endpoint the client
+            // ended on. Whether the repository is open travels in the connected flag.
             _connections.RecordKopiaSuccess(
-                kopiaUrl,
+                _kopia.EffectiveBaseUrl,
                 status?.Connected ?? false,
                 status?.Description ?? status?.Storage ?? status?.ConfigFile,
                 version);
         }
         catch (Exception ex)
         {
-            _connections.RecordKopiaFailure(kopiaUrl, ex.Message);
+            _connections.RecordKopiaFailure(_kopia.EffectiveBaseUrl, ex.Message);
         }
     }
 

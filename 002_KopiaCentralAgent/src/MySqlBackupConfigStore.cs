@@ -56,8 +56,10 @@ public sealed class MySqlBackupConfigStore
                 throw new InvalidOperationException("La destinazione MySQL deve essere un percorso assoluto indipendente dal repository Kopia.");
 
             // Starts from the file on disk rather than the cache, so fields the payload leaves
-            // alone keep their saved values.
-            var current = LoadUnlocked() ?? Clone(_defaults);
+            // alone keep their saved values. A file that exists but cannot be read refuses the
+            // save rather than being replaced by the defaults.
+            var current = LoadUnlocked()
+                ?? (File.Exists(_path) ? throw new InvalidOperationException($"Config MySQL non leggibile: {_path}") : Clone(_defaults));
             current.Enabled = payload.Enabled;
             current.Host = string.IsNullOrWhiteSpace(payload.Host) ? current.Host : payload.Host.Trim();
             // A port of zero or below becomes 3306, not the previously saved port.

@@ -331,26 +331,43 @@ public sealed class MySqlBackupService
             _cancelRequestedByUser = false;
         }
 
-        var opt = _configStore.GetEffective();
-        // Una corsa interrotta dall'arresto dell'Agent riparte con i
-        // database e la cartella dell'originale: gli zip già fatti
-        // restano validi e non si rifanno i dump.
-        var pending = TakeResumable(opt, databases);
-        var run = new MySqlRunLogDto
+        MySqlBackupOptions opt;
+        MySqlActiveRun? pending;
+        MySqlRunLogDto run;
+        AgentPersistedState state;
+        try
         {
-            StartedUtc = pending?.StartedUtc ?? DateTimeOffset.UtcNow,
-            Trigger = pending?.Trigger ?? trigger,
-            ResumeCount = pending is null ? 0 : pending.ResumeCount + 1,
-        };
-        lock (_runGate)
-        {
-            _runStartedUtc = run.StartedUtc;
+            opt = _configStore.GetEffective();
+            // Una corsa interrotta dall'arresto dell'Agent riparte con i
+            // database e la cartella dell'originale: gli zip già fatti
+            // restano validi e non si rifanno i dump.
+            pending = TakeResumable(opt, databases);
+            run = new MySqlRunLogDto
+            {
+                StartedUtc = pending?.StartedUtc ?? DateTimeOffset.UtcNow,
+                Trigger = pending?.Trigger ?? trigger,
+                ResumeCount = pending is null ? 0 : pending.ResumeCount + 1,
+            };
+            lock (_runGate)
+            {
+                _runStartedUtc = run.StartedUtc;
+            }
+            // The attempt time is saved before anything can fail, so failed and cancelled runs also
+            // count as attempts for ScheduledRun.
+            state = _stateStore.Load() ?? new AgentPersistedState();
+            state.LastMySqlAttemptUtc = DateTimeOffset.UtcNow;
+            _stateStore.Save(state);
         }
-        // The attempt time is saved before anything can fail, so failed and cancelled runs also
-        // count as attempts for ScheduledRun.
-        var state = _stateStore.Load() ?? new AgentPersistedState();
-        state.LastMySqlAttemptUtc = DateTimeOffset.UtcNow;
-        _stateStore.Save(state);
+        catch
+        {
+            // Nothing has run yet: the run slot is freed, so a later backup is not refused.
+            lock (_runGate)
+            {
+                _runCts = null;
+            }
+            linked.Dispose();
+            throw;
+        }
 
         string? cleanupOutputDir = null;
 

@@ -115,8 +115,10 @@ public sealed class SoftwareUpdateService
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogWarning(ex, "Merge appsettings fallito; verrà usato il file del pacchetto.");
-                    await _progress.ReportAsync($"Merge appsettings fallito ({ex.Message}); uso file del pacchetto", ct: ct);
+                    // The packaged file leaves the staging, so the copy keeps the installed settings.
+                    File.Delete(packagedSettings);
+                    _logger.LogWarning(ex, "Merge appsettings fallito; resta il file installato.");
+                    await _progress.ReportAsync($"Merge appsettings fallito ({ex.Message}); resta il file installato", ct: ct);
                 }
             }
             else
@@ -163,7 +165,7 @@ public sealed class SoftwareUpdateService
                 tasklist /FI "PID eq {agentPid}" | find "{agentPid}" >nul
                 if not errorlevel 1 (
                   echo [%date% %time%] Processo ancora attivo dopo 30s, terminazione forzata PID {agentPid} >> "{logFile}"
-                  taskkill /PID {agentPid} /T /F >> "{logFile}" 2>&1
+                  taskkill /PID {agentPid} /F >> "{logFile}" 2>&1
                   timeout /t 2 /nobreak >nul
                 )
                 echo [%date% %time%] Copia staging -> install >> "{logFile}"
