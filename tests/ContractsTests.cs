@@ -86,6 +86,17 @@ public class ContractsTests
         Assert.Equal(172800, SourceScheduleHelpers.ParseIntervalInput("2d"));
         Assert.Equal("90m", SourceScheduleHelpers.FormatIntervalSeconds(5400));
         Assert.Throws<InvalidOperationException>(() => SourceScheduleHelpers.ParseIntervalInput("1w"));
+        // The daily default is the listed 24-hour option, not a custom one.
+        Assert.Same(SourceScheduleHelpers.StandardIntervalOptions, SourceScheduleHelpers.BuildIntervalOptions(86400));
+        Assert.Equal("24h", SourceScheduleHelpers.IntervalSecondsToSelectValue(86400));
+    }
+
+    [Fact]
+    public void HistoryTakesADiskImageStatusWithNoRunLog()
+    {
+        var history = new List<DailyBackupStatusDto>();
+        DailyBackupHistoryEnricher.Apply(history, null, new DiskImageStatusDto(), null, DateTimeOffset.UtcNow);
+        Assert.Equal(DailyBackupHistoryEnricher.Days, history.Count);
     }
 
     [Fact]
@@ -115,6 +126,10 @@ public class ContractsTests
         var rules = KopiaIgnoreRuleSuggestions.FromSnapshot(snap);
         Assert.Single(rules);
         Assert.Contains("app/Cache/", rules[0]);
+
+        // A '$' folder below the root keeps its escape through the collapse.
+        snap.Errors = [new SnapshotFileErrorDto { Path = "/home/u/a/$Recycle/x.txt", Error = "access is denied" }];
+        Assert.Equal(@"a/\$Recycle/x.txt", Assert.Single(KopiaIgnoreRuleSuggestions.FromSnapshot(snap)));
     }
 
     [Fact]

@@ -52,7 +52,7 @@ public static class DailyBackupEvents
 
         if (disk is not null)
         {
-            foreach (var run in disk.RecentRuns)
+            foreach (var run in disk.RecentRuns ?? [])
                 AddRun(events, DiskImage, "immagine disco", run.StartedUtc, run.FinishedUtc,
                     run.Success, run.Cancelled, run.Message, run.ErrorDetail, 0, false, false);
             AddOpen(events, DiskImage, "immagine disco", disk.Running, disk.RunStartedUtc,

@@ -104,8 +104,9 @@ public static class KopiaIgnoreRuleSuggestions
                 continue;
 
             // normalized loses any trailing slash; the directory-or-file choice at the end still
-            // reads it from trimmed.
-            var normalized = trimmed.Replace('\\', '/').Trim('/');
+            // reads it from trimmed. An escaped "/\$" is unescaped first, so its backslash is not
+            // read as a separator; the Format methods escape it again.
+            var normalized = trimmed.Replace("/\\$", "/$").Replace('\\', '/').Trim('/');
             if (normalized.Length == 0)
                 continue;
 
@@ -222,10 +223,10 @@ public static class KopiaIgnoreRuleSuggestions
         if (pinned != null)
             return pinned;
 
-        // Text already shaped like a rule is passed through, with only its slashes flipped, and is
-        // not made relative.
+        // Text already shaped like a rule is passed through, with only its slashes flipped (an
+        // escaped "/\$" unescaped, for Collapse to escape again), and is not made relative.
         if (LooksLikeIgnoreRule(text))
-            return text.Replace('\\', '/');
+            return text.Replace("/\\$", "/$").Replace('\\', '/');
 
         // Bare words with no separator are prose, not paths, and are dropped.
         if (LooksLikeWindowsPath(text) || text.Contains('/') || text.Contains('\\'))
@@ -399,7 +400,7 @@ public static class KopiaIgnoreRuleSuggestions
         // A path under the root becomes relative to it. Otherwise each leading "//server/share/"
         // is dropped: "//srv/sh/a/b" becomes "a/b". A UNC path with nothing after the share yields
         // "".
-        if (root.Length > 0 && p.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+        if (root.Length > 0 && (p + "/").StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
             p = p[root.Length..].TrimStart('/');
         else
         {
@@ -439,7 +440,7 @@ public static class KopiaIgnoreRuleSuggestions
     /// <summary>Directory rule that contains this file, e.g. .../Packages/foo for .../Packages/foo/bar.dat.</summary>
     private static string? ParentDirectory(string rule)
     {
-        var trimmed = rule.Trim().Replace('\\', '/').Trim('/');
+        var trimmed = rule.Trim().Replace("/\\$", "/$").Replace('\\', '/').Trim('/');
         var i = trimmed.LastIndexOf('/');
         // A single-segment rule has no parent and returns null, so it is never grouped.
         if (i <= 0)

@@ -4,7 +4,7 @@ public static partial class SourceScheduleHelpers
 {
     /// <summary>
     /// BuildIntervalOptions matches a stored interval against these values by plain string equality
-    /// with FormatIntervalSeconds output, e.g. 7200 seconds gives "2h".
+    /// with IntervalSecondsToInput output, e.g. 7200 seconds gives "2h" and 86400 gives "24h".
     /// </summary>
     public static readonly ScheduleIntervalOption[] StandardIntervalOptions =
     [
@@ -207,7 +207,9 @@ public static partial class SourceScheduleHelpers
     public static string IntervalSecondsToInput(long? seconds)
     {
         if (seconds is null or <= 0) return "";
-        return FormatIntervalSeconds(seconds.Value);
+        // A standard interval keeps its listed spelling, so 86400 gives "24h" rather than "1d".
+        return StandardIntervalOptions.FirstOrDefault(o => ParseIntervalInput(o.Value) == seconds)?.Value
+               ?? FormatIntervalSeconds(seconds.Value);
     }
 
     public static string TimesToInput(string? times)
