@@ -604,8 +604,8 @@ public sealed class KopiaApiClient
         CancellationToken ct = default)
     {
         // A 404, other non-success, unparseable body or exception moves on to the next attempt.
-        // Every exception, cancellation included, is only logged at debug level. Null means all
-        // attempts gave nothing.
+        // Every exception is only logged at debug level, except a cancellation of ct, which is
+        // thrown. Null means all attempts gave nothing.
         foreach (var query in BuildPolicyQueryAttempts(path, userName, host))
         {
             try
@@ -621,7 +621,7 @@ public sealed class KopiaApiClient
                 if (policy is not null)
                     return policy;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 _logger.LogDebug(ex, "Get policy failed for {Path} ({Query})", path, query);
             }
