@@ -11,8 +11,9 @@ public sealed class AgentStateStore
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     /// <summary>
-    /// A configured StateFile is used as given, a relative one under the working folder. Otherwise the file goes under common application
-    /// data on Windows, or under the content root's "state" folder elsewhere.
+    /// A configured StateFile is used as given, a relative one under the working folder. Otherwise
+    /// the file goes under common application data on Windows, or under the content root's "state"
+    /// folder elsewhere.
     /// </summary>
     public AgentStateStore(IOptions<AgentOptions> options, IHostEnvironment env)
     {

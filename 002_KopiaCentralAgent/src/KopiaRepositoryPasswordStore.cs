@@ -49,39 +49,31 @@ internal static class KopiaRepositoryPasswordStore
 
         // The ACL is applied before any content is written, so the password is never stored under
         // inherited permissions. An existing file has its ACL reset before being overwritten.
-        if (OperatingSystem.IsWindows())
-        {
-            var file = new FileInfo(PasswordFilePath);
-            var security = CreatePasswordFileSecurity();
-            if (!file.Exists)
-            {
-                // CreateNew throws if the file appears between the Exists check and this call.
-                file.Create(FileMode.CreateNew, FileSystemRights.WriteData, FileShare.None, 4096, FileOptions.None, security)
-                    .Dispose();
-            }
-            else
-            {
-                file.SetAccessControl(security);
-            }
-        }
+        RestrictToAdministrators(PasswordFilePath);
 
         File.WriteAllText(PasswordFilePath, trimmed);
     }
 
     /// <summary>
-    /// Gives a file that will hold secrets the same access list as the password file, before any
-    /// content is written to it. Off Windows the state folder's own permissions apply.
+    /// Cuts a file that will hold secrets down to SYSTEM, Administrators and the current account,
+    /// before any content is written to it. Off Windows the state folder's own permissions apply.
     /// </summary>
     internal static void RestrictToAdministrators(string path)
     {
         if (!OperatingSystem.IsWindows())
             return;
         var file = new FileInfo(path);
+        var security = CreatePasswordFileSecurity();
         if (!file.Exists)
-            file.Create(FileMode.CreateNew, FileSystemRights.WriteData, FileShare.None, 4096, FileOptions.None, CreatePasswordFileSecurity())
+        {
+            // CreateNew throws if the file appears between the Exists check and this call.
+            file.Create(FileMode.CreateNew, FileSystemRights.WriteData, FileShare.None, 4096, FileOptions.None, security)
                 .Dispose();
+        }
         else
-            file.SetAccessControl(CreatePasswordFileSecurity());
+        {
+            file.SetAccessControl(security);
+        }
     }
 
     [SupportedOSPlatform("windows")]

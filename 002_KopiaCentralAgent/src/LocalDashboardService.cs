@@ -30,7 +30,6 @@ public sealed class LocalDashboardService
     private readonly KopiaConnectionSettings _kopiaConnection;
     private readonly ConnectionStatusService _connections;
     private readonly HubApiClient _hubApi;
-    private readonly IOptions<KopiaServerOptions> _kopiaOptions;
     private readonly IOptions<AgentOptions> _agentOptions;
     private readonly SourceScheduleStore _schedules;
     private readonly SnapshotTriggerStore _triggers;
@@ -50,7 +49,6 @@ public sealed class LocalDashboardService
         KopiaConnectionSettings kopiaConnection,
         ConnectionStatusService connections,
         HubApiClient hubApi,
-        IOptions<KopiaServerOptions> kopiaOptions,
         IOptions<AgentOptions> agentOptions,
         SourceScheduleStore schedules,
         SnapshotTriggerStore triggers,
@@ -69,7 +67,6 @@ public sealed class LocalDashboardService
         _kopiaConnection = kopiaConnection;
         _connections = connections;
         _hubApi = hubApi;
-        _kopiaOptions = kopiaOptions;
         _agentOptions = agentOptions;
         _schedules = schedules;
         _triggers = triggers;
