@@ -1,6 +1,6 @@
 namespace KopiaCentral.Contracts;
 
-/// <summary>Kind of stable event in the Agent's day journal (DTOs.cs).</summary>
+/// <summary>Kind of stable event in the Agent's day journal (BackupDayEventDto).</summary>
 public enum BackupDayEventKind
 {
     /// <summary>

@@ -81,7 +81,7 @@ public static class KopiaSnapshotHelpers
     }
 
     /// <summary>
-    /// Case and trailing separators are ignored: "C:\Data\" equals "c:/data". Two nulls count as
+    /// Case and trailing separators are ignored: "C:\Data\" equals "c:\data". Two nulls count as
     /// equal.
     /// </summary>
     public static bool SamePath(string? a, string? b) =>
