@@ -467,8 +467,7 @@ public sealed class KopiaApiClient
 
         // Example: path "C:\data", all=true gives "?path=C%3A%5Cdata&all=true".
         var suffix = query.Count > 0 ? "?" + string.Join('&', query) : "";
-        var path2 = "api/v1/snapshots" + suffix;
-        using var resp = await SendUiAsync(HttpMethod.Get, path2, null, ct);
+        using var resp = await SendUiAsync(HttpMethod.Get, "api/v1/snapshots" + suffix, null, ct);
         if (!resp.IsSuccessStatusCode)
         {
             _logger.LogDebug("Kopia snapshots list failed: {Status}", resp.StatusCode);
