@@ -260,16 +260,15 @@ public sealed class AgentWorker : BackgroundService
             // command even if the state changes meanwhile.
             var agentId = state.AgentId;
             var apiKey = state.ApiKey;
-            var cmdCopy = cmd;
             _ = Task.Run(async () =>
             {
-                _progressReporter.Begin(agentId, apiKey, cmdCopy.Id);
+                _progressReporter.Begin(agentId, apiKey, cmd.Id);
                 try
                 {
-                    await _progressReporter.ReportAsync($"Comando {cmdCopy.Type} accettato (Id={cmdCopy.Id})", null, stoppingToken);
-                    var (success, message) = await _executor.ExecuteAsync(cmdCopy, stoppingToken);
+                    await _progressReporter.ReportAsync($"Comando {cmd.Type} accettato (Id={cmd.Id})", null, stoppingToken);
+                    var (success, message) = await _executor.ExecuteAsync(cmd, stoppingToken);
                     var mergedMessage = MergeCommandLogMessage(_progressReporter.GetLog(), message);
-                    await _hub.ReportCommandResultAsync(agentId, apiKey, cmdCopy.Id, new CommandResultRequest
+                    await _hub.ReportCommandResultAsync(agentId, apiKey, cmd.Id, new CommandResultRequest
                     {
                         Success = success,
                         Message = mergedMessage
@@ -277,13 +276,13 @@ public sealed class AgentWorker : BackgroundService
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    _logger.LogError(ex, "Comando lungo {Type} fallito", cmdCopy.Type);
+                    _logger.LogError(ex, "Comando lungo {Type} fallito", cmd.Type);
                     try
                     {
                         var mergedMessage = MergeCommandLogMessage(
                             _progressReporter.GetLog(),
-                            AgentErrorFormatter.Format(ex, "Comando " + cmdCopy.Type + " fallito"));
-                        await _hub.ReportCommandResultAsync(agentId, apiKey, cmdCopy.Id, new CommandResultRequest
+                            AgentErrorFormatter.Format(ex, "Comando " + cmd.Type + " fallito"));
+                        await _hub.ReportCommandResultAsync(agentId, apiKey, cmd.Id, new CommandResultRequest
                         {
                             Success = false,
                             Message = mergedMessage
@@ -479,9 +478,8 @@ public sealed class AgentWorker : BackgroundService
                 var mysqlStatus = await SafeMySqlAsync(ct, errors);
                 var diskImg = SafeDiskImage(errors);
                 var storage = MeasureStorage(sources, mysqlStatus, diskImg, kopiaConfigFile);
-                var heartbeat = FinalizeHeartbeat(connected, repo, kopiaVersion, statusMessage, health, sources, errors, history, snapDtos, mysqlStatus, diskImg, storage,
+                return FinalizeHeartbeat(connected, repo, kopiaVersion, statusMessage, health, sources, errors, history, snapDtos, mysqlStatus, diskImg, storage,
                     _repositoryConfigure.GetStatus(connected, kopiaStatus), CloudArchiveStatus(), _folderS3.GetStatus(), kopiaManagementEnabled);
-                return heartbeat;
             }
         }
         catch (Exception ex)
@@ -499,7 +497,7 @@ public sealed class AgentWorker : BackgroundService
 
         // Reached only when Kopia is not connected or the status call threw.
         var mysql = await SafeMySqlAsync(ct, errors);
-        var diskImgErr = SafeDiskImage(errors);
+        var diskImage = SafeDiskImage(errors);
         return FinalizeHeartbeat(
             connected,
             repo,
@@ -511,8 +509,8 @@ public sealed class AgentWorker : BackgroundService
             history,
             [],
             mysql,
-            diskImgErr,
-            MeasureStorage(sources, mysql, diskImgErr, kopiaConfigFile),
+            diskImage,
+            MeasureStorage(sources, mysql, diskImage, kopiaConfigFile),
             _repositoryConfigure.GetStatus(connected, kopiaStatus),
             CloudArchiveStatus(),
             _folderS3.GetStatus(),

@@ -94,7 +94,7 @@ public static class BackupHistoryBuilder
                 Date = d,
                 Outcome = o,
                 Detail = JoinDetail(details.TryGetValue(d, out var det) ? det : null, starts.TryGetValue(d, out var st) ? st : null),
-                FailedFileCount = failedFiles.TryGetValue(d, out var fe2) ? fe2 : 0
+                FailedFileCount = failedFiles.TryGetValue(d, out var failed) ? failed : 0
             });
         }
 
@@ -123,16 +123,14 @@ public static class BackupHistoryBuilder
             // Offline è Failed con causa esplicita e FailedFileCount=0 (nessun file singolo).
             DayBackupOutcome outcome = DayBackupOutcome.None;
             string? detail = null;
-            int cnt = 0;
             // Only today can become Failed, and only when Offline. Any other health yields 28 None
             // days.
             if (d == last && health == AgentHealth.Offline)
             {
                 outcome = DayBackupOutcome.Failed;
                 detail = "Agent/Kopia non raggiungibile";
-                cnt = 0;
             }
-            list.Add(new DailyBackupStatusDto { Date = d, Outcome = outcome, Detail = detail, FailedFileCount = cnt });
+            list.Add(new DailyBackupStatusDto { Date = d, Outcome = outcome, Detail = detail, FailedFileCount = 0 });
         }
         return list;
     }

@@ -141,10 +141,9 @@ public sealed class CloudArchiveUploadService
 
     public CloudArchiveOptions Configure(CloudArchiveConfigurePayload payload)
     {
-        var S3 = payload.S3;
         // A null S3 section or a blank secret counts as not supplied, and the store receives that
         // flag with the payload.
-        var secretSupplied = !string.IsNullOrWhiteSpace(S3?.SecretAccessKey);
+        var secretSupplied = !string.IsNullOrWhiteSpace(payload.S3?.SecretAccessKey);
 
         return _configStore.Save(payload, secretSupplied);
     }
@@ -1819,10 +1818,9 @@ public sealed class CloudArchiveUploadService
                 PartSize = partSize,
                 InitiatedUtc = DateTimeOffset.UtcNow
             };
-            CloudArchiveMultipartState saved2 = saved;
             // Saved before any part is sent, so an interruption from here on can resume with this
             // upload id.
-            _queue.Update(state => state.Multipart[key] = saved2);
+            _queue.Update(state => state.Multipart[key] = saved);
         }
 
         // Ceiling division. A 100 MiB file with 16 MiB parts gives 7 parts, and the last one is 4

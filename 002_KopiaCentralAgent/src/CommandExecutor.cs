@@ -29,7 +29,13 @@ public sealed class CommandExecutor
         this.updates = updates;
         this.filesystemBrowser = filesystemBrowser;
         this.hubConnection = hubConnection;
-        this.repositoryConfigure = repositoryConfigure; this.cloudArchive = cloudArchive; this.folderS3 = folderS3; this.schedules = schedules; this.triggers = triggers; this.stateStore = stateStore; this.logger = logger;
+        this.repositoryConfigure = repositoryConfigure;
+        this.cloudArchive = cloudArchive;
+        this.folderS3 = folderS3;
+        this.schedules = schedules;
+        this.triggers = triggers;
+        this.stateStore = stateStore;
+        this.logger = logger;
     }
 
     public async Task<(bool success, string message)> ExecuteAsync(AgentCommandDto command, CancellationToken ct)
@@ -276,7 +282,7 @@ public sealed class CommandExecutor
                         var secretNote = string.IsNullOrWhiteSpace(payload.S3?.SecretAccessKey) ? "secret invariata" : "secret aggiornata";
                         var test = await cloudArchive.TestConnectionAsync(ct, uploadProbe: true);
                         return (true, $"Archivio cloud: Enabled={opts.Enabled}, Bucket={opts.S3.Bucket}, MySQL={opts.MySqlEnabled}, " +
-                                      $"Disk={opts.DiskImageEnabled}, Sources={opts.SourcesDefaultEnabled} ({secretNote}). {test.Item2}");
+                                      $"Disk={opts.DiskImageEnabled}, Sources={opts.SourcesDefaultEnabled} ({secretNote}). {test.Message}");
                     }
 
                 case "cloud-archive-test-connection":
@@ -380,8 +386,7 @@ public sealed class CommandExecutor
     {
         if (payload is null)
             throw new InvalidOperationException("Missing command payload");
-        var result = JsonSerializer.Deserialize<T>(payload.Value, JsonOptions)
-                     ?? throw new InvalidOperationException("Invalid command payload");
-        return result;
+        return JsonSerializer.Deserialize<T>(payload.Value, JsonOptions)
+               ?? throw new InvalidOperationException("Invalid command payload");
     }
 }

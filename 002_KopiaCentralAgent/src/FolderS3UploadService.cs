@@ -286,7 +286,7 @@ public sealed class FolderS3UploadService
                     {
                         throw new InvalidOperationException("Cartella non trovata: " + folder);
                     }
-                    var (u, s, f, b, err, failedItems, unreadItems) = await _cloudArchive.UploadDirectoryAsZipBundlesAsync(
+                    var (u, s, f, b, _, failedItems, unreadItems) = await _cloudArchive.UploadDirectoryAsZipBundlesAsync(
                         folder,
                         baseKey,
                         (current, total, relative) =>

@@ -389,10 +389,10 @@ public sealed class LocalDashboardService
         {
             // forceReenroll makes enrollment run again with the new URL and token.
             _hubConnection.SaveConnection(hubUrl, enrollmentToken, forceReenroll: true);
-            var aff = await _enrollment.EnsureEnrolledAsync(ct);
-            if (aff.AgentId != Guid.Empty)
+            var state = await _enrollment.EnsureEnrolledAsync(ct);
+            if (state.AgentId != Guid.Empty)
             {
-                return (true, $"Console Hub aggiornata. AgentId: {aff.AgentId}");
+                return (true, $"Console Hub aggiornata. AgentId: {state.AgentId}");
             }
 
             // Still Ok when enrollment produced no agent id. The settings are saved, but the agent
@@ -434,7 +434,7 @@ public sealed class LocalDashboardService
                     _logger.LogError(ex, "Comando locale lungo {Type} fallito", type);
                 }
             });
-            return Task.FromResult((true, $"Operazione avviata in background."));
+            return Task.FromResult((true, "Operazione avviata in background."));
         }
 
         // Short commands use the caller's token and return the executor's own result.

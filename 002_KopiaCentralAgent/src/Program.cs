@@ -40,12 +40,12 @@ builder.Services.Configure<HostOptions>(o =>
     o.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore;
 });
 
-builder.Services.Configure<AgentOptions>(builder.Configuration.GetSection("Agent"));
-builder.Services.Configure<KopiaServerOptions>(builder.Configuration.GetSection("Kopia"));
-builder.Services.Configure<MySqlBackupOptions>(builder.Configuration.GetSection("MySqlBackup"));
-builder.Services.Configure<DiskImageOptions>(builder.Configuration.GetSection("DiskImage"));
-builder.Services.Configure<CloudArchiveOptions>(builder.Configuration.GetSection("CloudArchive"));
-builder.Services.Configure<LocalDashboardOptions>(builder.Configuration.GetSection("LocalDashboard"));
+builder.Services.Configure<AgentOptions>(builder.Configuration.GetSection(AgentOptions.SectionName));
+builder.Services.Configure<KopiaServerOptions>(builder.Configuration.GetSection(KopiaServerOptions.SectionName));
+builder.Services.Configure<MySqlBackupOptions>(builder.Configuration.GetSection(MySqlBackupOptions.SectionName));
+builder.Services.Configure<DiskImageOptions>(builder.Configuration.GetSection(DiskImageOptions.SectionName));
+builder.Services.Configure<CloudArchiveOptions>(builder.Configuration.GetSection(CloudArchiveOptions.SectionName));
+builder.Services.Configure<LocalDashboardOptions>(builder.Configuration.GetSection(LocalDashboardOptions.SectionName));
 
 // A single instance is shared by dependency injection and the logger provider, so both see the
 // same entries.
@@ -101,7 +101,7 @@ builder.Services.AddHostedService<AgentWorker>();
 
 // Options are bound directly here because listening URLs must be fixed before Build; the injected
 // options do not exist yet.
-var localDashboard = builder.Configuration.GetSection("LocalDashboard").Get<LocalDashboardOptions>()
+var localDashboard = builder.Configuration.GetSection(LocalDashboardOptions.SectionName).Get<LocalDashboardOptions>()
     ?? new LocalDashboardOptions();
 if (localDashboard.Enabled && !string.IsNullOrWhiteSpace(localDashboard.Url))
 {

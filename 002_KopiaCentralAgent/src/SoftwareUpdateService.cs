@@ -143,7 +143,7 @@ public sealed class SoftwareUpdateService
                 script,
                 $"""
                 @echo off
-                setlocal
+                setlocal EnableDelayedExpansion
                 echo [%date% %time%] Agent update start > "{logFile}"
                 echo [%date% %time%] Staging={staging} >> "{logFile}"
                 echo [%date% %time%] InstallDir={installDir} >> "{logFile}"
@@ -205,7 +205,7 @@ public sealed class SoftwareUpdateService
                 echo [%date% %time%] Agent update done >> "{logFile}"
                 rmdir /S /Q "{work}" >nul 2>&1
                 rmdir /S /Q "{staging}" >nul 2>&1
-                """.Replace("setlocal", "setlocal EnableDelayedExpansion"),
+                """,
                 ct);
 
             // The hand-over (cmd, sc, xcopy) is the Windows service manager's work.
