@@ -30,4 +30,4 @@ DiskImage__ImageToolPath="$root/stubs/volume-image/bin/Debug/net10.0/volume-imag
 LocalDashboard__Enabled=true \
 LocalDashboard__Url=http://127.0.0.1:56720 \
 LocalDashboard__Password=try-dashboard \
-002_KopiaCentralAgent/bin/Debug/net10.0/KopiaCentral.Agent
+KopiaCentral.Agent/bin/Debug/net10.0/KopiaCentral.Agent

@@ -30,7 +30,7 @@ internal static class StandIns
     public static (Process Process, string Folder) StartAgent(Dictionary<string, string> settings, int dashboardPort)
     {
         var folder = NewTempDir();
-        var build = Path.Combine(RepoRoot, "002_KopiaCentralAgent", "bin", "Debug", "net10.0");
+        var build = Path.Combine(RepoRoot, "KopiaCentral.Agent", "bin", "Debug", "net10.0");
         foreach (var file in Directory.EnumerateFiles(build, "*", SearchOption.AllDirectories))
         {
             // Only the build: not the state of a try run from the same folder.
