@@ -406,13 +406,13 @@ public static class KopiaIgnoreRuleSuggestions
         {
             while (p.StartsWith("//", StringComparison.Ordinal))
             {
-                var idx = p.IndexOf('/', 2);
-                if (idx < 0)
+                var serverEnd = p.IndexOf('/', 2);
+                if (serverEnd < 0)
                     return "";
-                var idx2 = p.IndexOf('/', idx + 1);
-                if (idx2 < 0)
+                var shareEnd = p.IndexOf('/', serverEnd + 1);
+                if (shareEnd < 0)
                     return "";
-                p = p[(idx2 + 1)..];
+                p = p[(shareEnd + 1)..];
             }
         }
 
