@@ -35,12 +35,8 @@ public sealed class CloudArchiveQueueStore
         {
             var state = LoadUnlocked();
             var result = change(state);
-            // The state goes to a side file that is then moved over the target, so a crash
-            // mid-write leaves the previous file intact.
-            var tmp = _path + ".tmp";
-            var json = System.Text.Json.JsonSerializer.Serialize(state, JsonOptions);
-            File.WriteAllText(tmp, json);
-            File.Move(tmp, _path, overwrite: true);
+            // The atomic write leaves the previous file intact after a crash mid-write.
+            JsonStateFile.Write(_path, state, JsonOptions);
             return result;
         }
     }

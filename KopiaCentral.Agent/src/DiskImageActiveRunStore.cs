@@ -37,14 +37,10 @@ public sealed class DiskImageActiveRunStore
 
     public void Save(DiskImageActiveRun run)
     {
+        // The atomic write means a crash mid-write leaves the previous checkpoint whole instead of
+        // truncated JSON.
         lock (_gate)
-        {
-            // Writing to a temp file and then moving it over means a crash mid-write leaves the
-            // previous checkpoint whole instead of truncated JSON.
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(run, JsonOptions));
-            File.Move(tmp, _path, overwrite: true);
-        }
+            JsonStateFile.Write(_path, run, JsonOptions);
     }
 
     public void Clear()

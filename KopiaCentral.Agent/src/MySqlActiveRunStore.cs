@@ -41,14 +41,10 @@ public sealed class MySqlActiveRunStore
 
     public void Save(MySqlActiveRun run)
     {
+        // The atomic write leaves the previous file or a stray .tmp after an interruption, never a
+        // half-written JSON at the real path.
         lock (_gate)
-        {
-            // Writes a temp file and then moves it over the target. An interruption leaves the
-            // previous file or a stray .tmp, never a half-written JSON at the real path.
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(run, JsonOptions));
-            File.Move(tmp, _path, overwrite: true);
-        }
+            JsonStateFile.Write(_path, run, JsonOptions);
     }
 
     public void Clear()
