@@ -235,7 +235,7 @@ public sealed class DiskImageService(
         {
             Trigger = trigger,
             StartedUtc = DateTimeOffset.UtcNow,
-            Volumes = (volumes is { Count: > 0 } ? volumes : opt.Volumes).Select(NormalizeVolume).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+            Volumes = (volumes is { Count: > 0 } ? volumes : opt.Volumes).Select(DiskImageConfigStore.NormalizeVolume).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
         };
         if (pending is not null)
             active.ResumeCount++;
@@ -496,7 +496,7 @@ public sealed class DiskImageService(
     /// <summary>Bytes in use on the volume; null when it does not exist.</summary>
     private long? VolumeUsedBytes(string volume)
     {
-        var root = Path.GetFullPath(NormalizeVolume(volume) + Path.DirectorySeparatorChar);
+        var root = Path.GetFullPath(DiskImageConfigStore.NormalizeVolume(volume) + Path.DirectorySeparatorChar);
         if (!Directory.Exists(root))
             return null;
         if (OperatingSystem.IsWindows())
@@ -518,12 +518,6 @@ public sealed class DiskImageService(
         {
             return 0;
         }
-    }
-
-    private static string NormalizeVolume(string volume)
-    {
-        var v = volume.Trim().TrimEnd('\\', '/');
-        return v.Length == 1 ? v.ToUpperInvariant() + ":" : v.ToUpperInvariant();
     }
 
     private static long CeilGb(long bytes) => (bytes + Gb - 1) / Gb;
