@@ -77,6 +77,19 @@ public sealed class DiskImageTests : IDisposable
     }
 
     [Fact]
+    public async Task AFailureBeforeTheImagingStartsDoesNotBlockTheNextRun()
+    {
+        await ConfigureAsync("C:");
+        var stateFile = Path.Combine(_agent.Root, "state", "agent-state.json");
+        Directory.CreateDirectory(stateFile);
+        Assert.False((await _agent.RunAsync("disk-image-run")).success);
+
+        Directory.Delete(stateFile);
+        var (ok, message) = await _agent.RunAsync("disk-image-run");
+        Assert.True(ok, message);
+    }
+
+    [Fact]
     public async Task DeleteRemovesAnImageOfTheOutputFolderOnly()
     {
         await ConfigureAsync("C:");

@@ -229,22 +229,40 @@ public sealed class DiskImageService(
             _cancelRequestedByUser = false;
         }
 
-        var opt = configStore.GetEffective();
-        var pending = activeRun.Load();
-        var active = pending ?? new DiskImageActiveRun
+        DiskImageOptions opt;
+        DiskImageActiveRun active;
+        DiskImageRunLogDto run;
+        AgentPersistedState state;
+        try
         {
-            Trigger = trigger,
-            StartedUtc = DateTimeOffset.UtcNow,
-            Volumes = (volumes is { Count: > 0 } ? volumes : opt.Volumes).Select(DiskImageConfigStore.NormalizeVolume).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
-        };
-        if (pending is not null)
-            active.ResumeCount++;
-        var run = new DiskImageRunLogDto { StartedUtc = active.StartedUtc, Trigger = active.Trigger, ResumeCount = active.ResumeCount, Volumes = active.Volumes.ToList() };
-        lock (_runGate)
-            _runStartedUtc = run.StartedUtc;
-        var state = stateStore.Load() ?? new AgentPersistedState();
-        state.LastDiskImageAttemptUtc = DateTimeOffset.UtcNow;
-        stateStore.Save(state);
+            opt = configStore.GetEffective();
+            var pending = activeRun.Load();
+            active = pending ?? new DiskImageActiveRun
+            {
+                Trigger = trigger,
+                StartedUtc = DateTimeOffset.UtcNow,
+                Volumes = (volumes is { Count: > 0 } ? volumes : opt.Volumes).Select(DiskImageConfigStore.NormalizeVolume).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
+            };
+            if (pending is not null)
+                active.ResumeCount++;
+            run = new DiskImageRunLogDto { StartedUtc = active.StartedUtc, Trigger = active.Trigger, ResumeCount = active.ResumeCount, Volumes = active.Volumes.ToList() };
+            lock (_runGate)
+                _runStartedUtc = run.StartedUtc;
+            state = stateStore.Load() ?? new AgentPersistedState();
+            state.LastDiskImageAttemptUtc = DateTimeOffset.UtcNow;
+            stateStore.Save(state);
+        }
+        catch
+        {
+            // Nothing has run yet: the run slot is freed, so a later image is not refused.
+            lock (_runGate)
+            {
+                _runCts = null;
+                _runStartedUtc = null;
+            }
+            linked.Dispose();
+            throw;
+        }
 
         try
         {
